@@ -1,7 +1,8 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using Rhino.PlugIns;
-using Rhino.UI.Panels;
+using Rhino.UI;
 using MelneTo.Services;
 using MelneTo.UI.Panels;
 

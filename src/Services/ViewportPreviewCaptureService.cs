@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.IO;
 using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;

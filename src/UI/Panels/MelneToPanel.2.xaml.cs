@@ -19,7 +19,6 @@ using System.Runtime.InteropServices;
 using MelneTo.Commands;
 using MelneTo.Models;
 using MelneTo.Services;
-using MelneTo.UI.Controls;
 using MelneTo.UI.Windows;
 using Rhino;
 using BitmapDecoder = System.Windows.Media.Imaging.BitmapDecoder;

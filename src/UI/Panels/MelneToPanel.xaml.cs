@@ -549,7 +549,7 @@ namespace MelneTo.UI.Panels
         private void UpdateBalanceTabUi()
         {
             // Counts at most 48 entries, because the gallery load is limited to 48.
-            var localRenders = DocumentGeneratedImageStore.LoadGalleryEntries(limit: 48).Count;
+            var localRenders = DocumentGeneratedImageStore.LoadGalleryEntries(maxEntries: 48).Count;
             if (BalanceSavedRendersTextBlock != null)
             {
                 BalanceSavedRendersTextBlock.Text = localRenders.ToString("N0", CultureInfo.CurrentCulture);

@@ -441,6 +441,25 @@ namespace MelneTo.UI.Windows
             return false;
         }
 
+        /// <summary>
+        /// Walks up from the element's parent and returns the first T, or null. Visuals follow the
+        /// visual tree; content elements such as a Run inside a RichTextBox have no visual parent
+        /// and follow the logical tree instead.
+        /// </summary>
+        private static T? FindAncestor<T>(DependencyObject start) where T : DependencyObject
+        {
+            DependencyObject? current = start;
+            while (current != null)
+            {
+                current = current is Visual || current is System.Windows.Media.Media3D.Visual3D
+                    ? VisualTreeHelper.GetParent(current)
+                    : LogicalTreeHelper.GetParent(current);
+                if (current is T match) return match;
+            }
+
+            return null;
+        }
+
         private void OnBrushSliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             if (_updatingBrushUi) return;
@@ -1613,12 +1632,9 @@ namespace MelneTo.UI.Windows
                 byte g = _overlayPixels[idx + 1];
                 byte b = _overlayPixels[idx];
 
-                // Classifies each painted pixel by its dominant channel rather than by exact
-                // palette match. When no channel strictly dominates, the pixel counts as index 3.
-                if (r > g && r > b) _usedColors[0] = true;
-                else if (g > r && g > b) _usedColors[1] = true;
-                else if (b > r && b > g) _usedColors[2] = true;
-                else _usedColors[3] = true;
+                // Classifies each painted pixel by its nearest palette colour, so yellow (which
+                // is red-dominant) still counts as index 3.
+                _usedColors[GetNearestColorIndex(r, g, b)] = true;
             }
         }
 

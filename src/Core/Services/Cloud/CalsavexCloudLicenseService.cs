@@ -150,12 +150,12 @@ internal sealed class CalsavexCloudLicenseService
         var existing = CalsavexCloudSettingsService.GetSession();
         var payload = new
         {
-            accessTokenProtected = protectedAccess,
-            refreshTokenProtected = protectedRefresh,
-            accessTokenExpiresAtUtc = session.AccessTokenExpiresAtUtc,
-            email = session.Email,
-            displayName = session.DisplayName,
-            avatarUrl = session.AvatarUrl,
+            AccessTokenProtected = protectedAccess,
+            RefreshTokenProtected = protectedRefresh,
+            ExpiresAtUtc = session.AccessTokenExpiresAtUtc,
+            Email = session.Email,
+            DisplayName = session.DisplayName,
+            AvatarUrl = session.AvatarUrl,
             createdAtUtc = DateTimeOffset.UtcNow,
             lastLoginAtUtc = DateTimeOffset.UtcNow,
             updatedAtUtc = DateTimeOffset.UtcNow,

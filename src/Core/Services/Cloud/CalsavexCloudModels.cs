@@ -3,24 +3,6 @@ using System.Collections.Generic;
 
 namespace MelneTo.Core.Services.Cloud;
 
-internal sealed record CalsavexCloudConfig(
-    string ApiBaseUrl,
-    string DashboardBaseUrl,
-    string ServiceId,
-    string DeviceId);
-
-/// <summary>
-/// Built from the shared session file; Email, DisplayName and AvatarUrl are never null, and
-/// ExpiresAtUtc is always a real time.
-/// </summary>
-internal sealed record CalsavexCloudSession(
-    string AccessToken,
-    string RefreshToken,
-    DateTimeOffset ExpiresAtUtc,
-    string Email,
-    string DisplayName,
-    string AvatarUrl);
-
 /// <summary>
 /// Image metadata as a plain record; Width, Height and CreditsUsed are ints with no range enforced
 /// here.
