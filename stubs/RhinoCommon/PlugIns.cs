@@ -34,7 +34,8 @@ public abstract class PlugIn
     /// <summary>
     /// Finds the PlugIn subclass whose [Guid] is the id among the loaded assemblies, constructs it,
     /// runs OnLoad and registers its assembly's commands. False when no such plug-in is loaded or
-    /// OnLoad fails; a plug-in already loaded returns true without running again.
+    /// its construction or OnLoad fails (reported on the command line); a plug-in already loaded
+    /// returns true without running again.
     /// </summary>
     public static bool LoadPlugIn(Guid pluginId)
     {
@@ -51,12 +52,22 @@ public abstract class PlugIn
             if (type is null)
                 return false;
 
-            var plugIn = (PlugIn)Activator.CreateInstance(type)!;
             var errorMessage = string.Empty;
-            if (plugIn.OnLoad(ref errorMessage) != LoadReturnCode.Success)
+            PlugIn plugIn;
+            try
             {
-                if (!string.IsNullOrEmpty(errorMessage))
-                    RhinoApp.WriteLine(errorMessage);
+                plugIn = (PlugIn)Activator.CreateInstance(type)!;
+                if (plugIn.OnLoad(ref errorMessage) != LoadReturnCode.Success)
+                {
+                    RhinoApp.WriteLine($"Unable to load {type.Name} plug-in: {errorMessage}");
+                    return false;
+                }
+            }
+            catch (Exception ex)
+            {
+                // Rhino reports a failing plug-in on the command line instead of crashing.
+                var cause = ex is TargetInvocationException { InnerException: { } inner } ? inner : ex;
+                RhinoApp.WriteLine($"Unable to load {type.Name} plug-in: {cause.GetType().Name}: {cause.Message.Trim()}");
                 return false;
             }
 

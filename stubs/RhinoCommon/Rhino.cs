@@ -11,12 +11,12 @@ namespace Rhino;
 
 public sealed class RhinoDoc
 {
-    private static uint _nextSerial;
+    private static int _nextSerial;
 
     private RhinoDoc(string? name)
     {
         Name = name ?? string.Empty;
-        RuntimeSerialNumber = ++_nextSerial;
+        RuntimeSerialNumber = (uint)Interlocked.Increment(ref _nextSerial);
         Objects = new ObjectTable(this);
         Layers.Add("Default");
         Views.ActiveView = new RhinoView(this, 800, 600);
@@ -53,7 +53,8 @@ public static class RhinoApp
     /// <summary>
     /// Runs the registered command the script names. Leading "_", "!", "-" and spaces are dropped as
     /// the command line does ("!" cancels a running command, "_" and "-" pick the English name and
-    /// the scripted form). Returns false when no loaded plug-in registered such a command.
+    /// the scripted form). True when the command ran (whatever its Result); false when no loaded
+    /// plug-in registered such a command or it threw (reported on the command line).
     /// </summary>
     public static bool RunScript(string script, bool echo)
     {
@@ -68,8 +69,17 @@ public static class RhinoApp
 
         if (echo)
             WriteLine("Command: " + command.EnglishName);
-        command.Run(RhinoDoc.ActiveDoc!, RunMode.Interactive);
-        return true;
+        try
+        {
+            command.Run(RhinoDoc.ActiveDoc!, RunMode.Interactive);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            // Rhino reports a failing command on the command line instead of crashing.
+            WriteLine($"Command {command.EnglishName} failed: {ex.GetType().Name}: {ex.Message.Trim()}");
+            return false;
+        }
     }
 
     public static void Wait()

@@ -45,7 +45,7 @@ namespace MelneTo.UI.Panels
                 int height = _captureResolutionSettings.Height;
                 if (!IsOpenAiPersonalEngine(engine))
                 {
-                    var decision = CalsavexCloudAuthorizationService.EvaluateRender(_cloudEntitlements, model, width, height);
+                    var decision = CalsavexCloudAuthorizationService.EvaluateRender(_cloudEntitlements!, model, width, height);
                     if (!decision.IsAllowed)
                     {
                         SetStageStatus(decision.Message);
@@ -69,13 +69,13 @@ namespace MelneTo.UI.Panels
                 string prompt = BuildRunPrompt(DocumentPromptStore.CompilePrompt(), pack, styleReferenceText, model);
 
                 UpdateRunButtonVisual(1);
-                SetStageStatus($"IA trabajando | {provider.DisplayName} | {model}");
+                SetStageStatus($"{UiText.T("status.aiWorking")} | {provider.DisplayName} | {model}");
                 // Partial images streamed by the service are only reported on the status line and
                 // disposed here, since nothing else takes ownership of them.
                 var progress = new Progress<OpenAiImagePackService.RunProgress>(report =>
                 {
                     report.PartialImage?.Dispose();
-                    SetStageStatus($"IA trabajando | {report.Stage}");
+                    SetStageStatus($"{UiText.T("status.aiWorking")} | {report.Stage}");
                 });
                 var response = await service.GenerateAsync(new OpenAiImagePackService.RunRequest
                 {
@@ -97,11 +97,11 @@ namespace MelneTo.UI.Panels
                     var outputImage = ToBitmapSource(outputBitmap);
                     var outputTile = CreatePreviewTile("output", "Output", $"{response.Model} | {response.ApiSize}", outputImage);
                     ReplaceTile(outputTile);
-                    SetMainPreview(outputImage, outputTile.TileKey, outputTile.Title, outputTile.Subtitle);
-                    // The capture style image is the "before" side of the compare slider.
+                    // The capture style image is the "before" side of the compare slider;
+                    // SetMainPreview then redraws the compare layers.
                     _compareReferenceImage = FindTile("capture_style")?.Image;
                     _compareGeneratedImage = outputImage;
-                    UpdateComparePreview();
+                    SetMainPreview(outputImage, outputTile.TileKey, outputTile.Title, outputTile.Subtitle);
                     DocumentGeneratedImageStore.SaveGeneratedOutput(outputBitmap, "calsavex_ai_output", new GeneratedImageGalleryEntry
                     {
                         Title = outputTile.Title,
@@ -185,7 +185,7 @@ namespace MelneTo.UI.Panels
         /// </summary>
         private void OnSavePackClick(object sender, RoutedEventArgs e)
         {
-            var decision = CalsavexCloudAuthorizationService.EvaluatePackExport(_cloudEntitlements);
+            var decision = CalsavexCloudAuthorizationService.EvaluatePackExport(_cloudEntitlements!);
             if (!decision.IsAllowed)
             {
                 SetStageStatus(decision.Message);
@@ -521,10 +521,19 @@ namespace MelneTo.UI.Panels
             TogglePreviewLightbox();
         }
 
+        /// <summary>
+        /// The compare layers cover the main image, so they are kept only for the output tile,
+        /// paired with the capture style image as after a run.
+        /// </summary>
         private void OnTileClick(object sender, RoutedEventArgs e)
         {
-            if (sender is Button { Tag: PreviewTile { IsPlaceholder: false, Image: BitmapSource image } tile })
-                SetMainPreview(image, tile.TileKey, tile.Title, tile.Subtitle);
+            if (sender is not Button { Tag: PreviewTile { IsPlaceholder: false, Image: BitmapSource image } tile })
+                return;
+
+            bool isOutput = string.Equals(tile.TileKey, "output", StringComparison.OrdinalIgnoreCase);
+            _compareReferenceImage = isOutput ? FindTile("capture_style")?.Image : null;
+            _compareGeneratedImage = isOutput ? image : null;
+            SetMainPreview(image, tile.TileKey, tile.Title, tile.Subtitle);
         }
 
         private void OnCompareSliderValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)

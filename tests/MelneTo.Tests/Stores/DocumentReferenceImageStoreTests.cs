@@ -1,0 +1,90 @@
+using System.Drawing;
+using System.Text.Json;
+using MelneTo.Models;
+using MelneTo.Services;
+using Rhino;
+using Xunit;
+
+namespace MelneTo.Tests.Stores;
+
+[Collection(RhinoCollection.Name)]
+public sealed class DocumentReferenceImageStoreTests : IDisposable
+{
+    public void Dispose() => StoreTestHost.CleanUp();
+
+    [Fact]
+    public void Slot_SavesCentreCropSelectsExportsReplacesAndRemoves()
+    {
+        var doc = StoreTestHost.NewDocument();
+        var folder = StoreTestHost.NewFolder();
+        var wide = StoreTestHost.WritePng(Path.Combine(folder, "fachada.png"), 200, (Color.Red, 100), (Color.Lime, 200), (Color.Blue, 100));
+
+        var saved = DocumentReferenceImageStore.SaveOrReplace(2, wide, 100, 100);
+        Assert.Equal(("fachada", true), (saved.Title, saved.IsSelected));
+        Assert.True(doc.Modified);
+
+        DocumentReferenceImageStore.SetSelected(2, false);
+        Assert.False(Assert.Single(DocumentReferenceImageStore.LoadEntries()).IsSelected);
+
+        var exported = Path.Combine(folder, "export.png");
+        Assert.True(DocumentReferenceImageStore.TryExportToFile(2, exported));
+        using (var image = new Bitmap(exported))
+        {
+            Assert.Equal(new Size(100, 100), image.Size);
+            foreach (var x in new[] { 2, 50, 97 })
+            {
+                var pixel = image.GetPixel(x, 50);
+                Assert.True(pixel.G > 200 && pixel.R < 40 && pixel.B < 40, $"pixel {x} is {pixel}"); // only the centre band survives
+            }
+        }
+
+        var tall = StoreTestHost.WritePng(Path.Combine(folder, "interior.png"), 300, (Color.White, 100));
+        DocumentReferenceImageStore.SaveOrReplace(2, tall, 100, 100);
+        var replaced = Assert.Single(DocumentReferenceImageStore.LoadEntries());
+        Assert.Equal((2, "interior", true), (replaced.SlotIndex, replaced.Title, replaced.IsSelected));
+
+        DocumentReferenceImageStore.Remove(2);
+        Assert.Empty(DocumentReferenceImageStore.LoadEntries());
+        Assert.False(DocumentReferenceImageStore.TryExportToFile(2, exported));
+    }
+
+    [Fact]
+    public void Slot_RejectsABadSlotAMissingFileAndNoDocument()
+    {
+        StoreTestHost.NewDocument();
+        var folder = StoreTestHost.NewFolder();
+        var png = StoreTestHost.WritePng(Path.Combine(folder, "ref.png"), 64, (Color.Gray, 64));
+
+        Assert.Throws<ArgumentOutOfRangeException>(() => DocumentReferenceImageStore.SaveOrReplace(6, png, 64, 64));
+        Assert.Throws<ArgumentOutOfRangeException>(() => DocumentReferenceImageStore.SaveOrReplace(-1, png, 64, 64));
+        Assert.Throws<FileNotFoundException>(() => DocumentReferenceImageStore.SaveOrReplace(0, Path.Combine(folder, "none.png"), 64, 64));
+        DocumentReferenceImageStore.SaveOrReplace(0, png, 64, 64);
+        Assert.False(DocumentReferenceImageStore.TryExportToFile(6, Path.Combine(folder, "out.png")));
+        Assert.False(DocumentReferenceImageStore.TryExportToFile(0, " "));
+
+        RhinoDoc.ActiveDoc = null;
+        Assert.Throws<InvalidOperationException>(() => DocumentReferenceImageStore.SaveOrReplace(0, png, 64, 64));
+        Assert.Empty(DocumentReferenceImageStore.LoadEntries());
+    }
+
+    [Fact]
+    public void LoadEntries_MovesAnOlderFileEntryIntoTheDocumentAndDropsLostOrOutOfRangeSlots()
+    {
+        var doc = StoreTestHost.NewDocument();
+        var folder = StoreTestHost.NewFolder();
+        var file = StoreTestHost.WritePng(Path.Combine(folder, "antigua.png"), 32, (Color.Orange, 32));
+        doc.Strings.SetString("MelneTo", "I2I.ReferenceImages", JsonSerializer.Serialize(new[]
+        {
+            new ReferenceImageSlotEntry { SlotIndex = 4, FilePath = file, Title = "antigua" },
+            new ReferenceImageSlotEntry { SlotIndex = 1, FilePath = Path.Combine(folder, "perdida.png") },
+            new ReferenceImageSlotEntry { SlotIndex = 9, ImageBase64 = "AAAA" }
+        }));
+
+        var entry = Assert.Single(DocumentReferenceImageStore.LoadEntries());
+        Assert.Equal((4, ""), (entry.SlotIndex, entry.FilePath));
+        Assert.Equal(File.ReadAllBytes(file), DocumentReferenceImageStore.GetImageBytes(entry));
+
+        File.Delete(file);
+        Assert.True(DocumentReferenceImageStore.TryExportToFile(4, Path.Combine(folder, "copia.png")));
+    }
+}
