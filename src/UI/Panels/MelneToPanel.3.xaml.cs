@@ -140,6 +140,7 @@ public partial class MelneToPanel : UserControl
         EventHandler onLanguageChanged = (_, _) =>
         {
             Loc.AutoLocalize(this);
+            ApplyPromptPresetButtonContents();
             SetTiles(_tiles.ToList());
             UpdateCloudSessionUi();
             UpdatePromptButton();
@@ -194,6 +195,7 @@ public partial class MelneToPanel : UserControl
             LoadReferenceTiles();
 
             RefreshRhinoContextAvailability();
+            ApplyPromptPresetButtonContents();
             ApplyPromptPresetSettingsToUi();
             UpdatePromptButton();
             UpdateExtraPromptPreviewState();
@@ -448,6 +450,19 @@ public partial class MelneToPanel : UserControl
         finally
         {
             _updatingPromptPresetUi = false;
+        }
+    }
+
+    /// <summary>
+    /// Gives each preset radio its two-line face (short code and localized label) from its
+    /// "category:value" tag.
+    /// </summary>
+    private void ApplyPromptPresetButtonContents()
+    {
+        foreach (var radio in FindVisualChildren<RadioButton>(PromptPresetOptionsGrid))
+        {
+            if (radio.Tag is string tag && tag.Split(':') is [var category, var value])
+                radio.Content = BuildPromptPresetButtonContent(category, value);
         }
     }
 }
