@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 
@@ -65,12 +64,14 @@ public static class Loc
     }
 
     /// <summary>
-    /// Only a string value that is not data-bound is replaced, and only when the translation
-    /// differs, so untouched captions keep their local value source.
+    /// Only a string value that no expression supplies is replaced, and only when the translation
+    /// differs, so untouched captions keep their local value source. Bindings and template
+    /// bindings (such as the text a ContentPresenter shows for a ComboBox's selected item) are
+    /// left alone: a local value would hide their later updates.
     /// </summary>
     private static void TranslateProperty(DependencyObject target, DependencyProperty property)
     {
-        if (BindingOperations.IsDataBound(target, property))
+        if (DependencyPropertyHelper.GetValueSource(target, property).IsExpression)
             return;
 
         if (target.GetValue(property) is not string text || string.IsNullOrWhiteSpace(text))

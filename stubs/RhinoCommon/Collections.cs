@@ -59,7 +59,7 @@ public sealed class MeshVertexNormalList : MeshList<Vector3f>
         var sums = new Vector3d[vertices.Count];
         foreach (var face in _mesh.Faces)
         {
-            var corners = face.IsQuad ? new[] { face.A, face.B, face.C, face.D } : new[] { face.A, face.B, face.C };
+            var corners = face.Corners;
             if (corners.Any(i => i < 0 || i >= vertices.Count))
                 return false;
 

@@ -560,7 +560,7 @@ internal static class SceneFaces
         var edge = attributes.ShowSurfaceEdges || !attributes.ShadingEnabled ? attributes.SurfaceEdgeColor : (Color?)null;
         foreach (var face in mesh.Faces)
         {
-            var corners = face.IsQuad ? new[] { face.A, face.B, face.C, face.D } : new[] { face.A, face.B, face.C };
+            var corners = face.Corners;
             if (corners.Any(i => i < 0 || i >= mesh.Vertices.Count))
                 continue;
 

@@ -133,16 +133,6 @@ public struct Transform
     /// <summary>A default Transform is the identity too.</summary>
     public static Transform Identity => default;
 
-    /// <summary>Host side: a translation.</summary>
-    public static Transform Translation(Vector3d motion)
-    {
-        var xform = Identity;
-        xform[0, 3] = motion.X;
-        xform[1, 3] = motion.Y;
-        xform[2, 3] = motion.Z;
-        return xform;
-    }
-
     /// <summary>Gauss-Jordan inverse; false for a singular matrix.</summary>
     public bool TryGetInverse(out Transform inverseTransform)
     {
@@ -297,7 +287,8 @@ public struct MeshFace
     /// <summary>Equal to C for a triangle.</summary>
     public int D { get; }
     public bool IsQuad => C != D;
-    public bool IsTriangle => C == D;
+
+    internal int[] Corners => IsQuad ? new[] { A, B, C, D } : new[] { A, B, C };
 }
 
 public sealed class Mesh : GeometryBase
@@ -378,7 +369,7 @@ public sealed class HiddenLineDrawing : IDisposable
             var edges = new HashSet<(int, int)>();
             foreach (var face in mesh.Faces)
             {
-                var corners = face.IsQuad ? new[] { face.A, face.B, face.C, face.D } : new[] { face.A, face.B, face.C };
+                var corners = face.Corners;
                 for (var i = 0; i < corners.Length; i++)
                 {
                     var a = corners[i];

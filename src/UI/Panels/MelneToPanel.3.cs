@@ -140,6 +140,7 @@ namespace MelneTo.UI.Panels
 
                 _isRunningPrompt = false;
                 UpdateRunButtonVisual(null);
+                UpdatePromptButton();
             }
         }
 

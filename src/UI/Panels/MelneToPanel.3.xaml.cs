@@ -197,10 +197,11 @@ public partial class MelneToPanel : UserControl
             RefreshRhinoContextAvailability();
             ApplyPromptPresetButtonContents();
             ApplyPromptPresetSettingsToUi();
+            // The idle run visual resets the button tooltip, so the prompt summary comes after it.
+            UpdateRunButtonVisual(null);
             UpdatePromptButton();
             UpdateExtraPromptPreviewState();
             SetExtraPromptExpanded(ExtraPromptTextBox, false);
-            UpdateRunButtonVisual(null);
 
             UpdateCloudSessionUi();
             UpdateApiUsageUi();
@@ -310,8 +311,8 @@ public partial class MelneToPanel : UserControl
         var session = CalsavexCloudSettingsService.GetSession();
         _lastCloudSessionPresent = session != null;
         _cloudAvatarUrl = session?.AvatarUrl ?? string.Empty;
-        // The fields change only once the calls are done, so nothing reads a half-updated state
-        // while they run.
+        // The entitlement and credit fields change only once the calls are done, so nothing reads
+        // a half-updated state while they run.
         var entitlements = CloudEntitlements.CreateFallback(CloudPlan.Free);
         CalsavexCloudCreditSummary? creditSummary = null;
         if (session != null)

@@ -65,20 +65,19 @@ public sealed class AnalysisModeTests : IDisposable
         Assert.Equal(Four(136, 136, 136), Colours((Mesh)noDocument.Geometry!));
     }
 
-    [Theory]
-    [InlineData(0, 0, 1, 128, 128, 255)]
-    [InlineData(0, 0, -1, 128, 128, 0)]
-    [InlineData(1, 0, 0, 255, 128, 128)]
-    public void WorldNormal_ColoursEveryVertexByItsComputedWorldNormal(double nx, double ny, double nz, int r, int g, int b)
+    /// <summary>
+    /// A quad facing (1, 0, -1): the unit normal (0.707, 0, -0.707) maps axis by axis to R, G, B as
+    /// (n * 0.5 + 0.5) * 255, so one oblique normal checks the channel order, the sign and the scaling.
+    /// </summary>
+    [Fact]
+    public void WorldNormal_ColoursEveryVertexByItsComputedWorldNormal()
     {
-        var normal = new Vector3d(nx, ny, nz);
-        var u = Vector3d.CrossProduct(normal, Math.Abs(nz) > 0.5 ? new Vector3d(1, 0, 0) : new Vector3d(0, 0, 1));
-        var mesh = Quad(new Point3d(0, 0, 0), u, Vector3d.CrossProduct(normal, u));
+        var mesh = Quad(new Point3d(0, 0, 0), new Vector3d(0, -1, 0), new Vector3d(-1, 0, -1));
         var obj = _doc.Objects.AddMesh(mesh);
 
         Assert.True(obj.EnableVisualAnalysisMode(WorldNormalAnalysisMode.Instance!, true));
 
-        Assert.Equal(Four(r, g, b), Colours(mesh));
+        Assert.Equal(Four(218, 128, 37), Colours(mesh));
     }
 
     [Fact]

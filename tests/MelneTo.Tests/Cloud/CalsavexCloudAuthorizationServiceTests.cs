@@ -75,8 +75,7 @@ public sealed class CalsavexCloudAuthorizationServiceTests
     /// AllowedModels, so a model outside the list is not refused here.
     /// </summary>
     [Theory]
-    [InlineData(CloudPlan.Free, CloudRole.User, "gpt-image-2", 2000, 1000, true)]
-    [InlineData(CloudPlan.Free, CloudRole.User, "not-allowed", 1024, 1024, true)]
+    [InlineData(CloudPlan.Free, CloudRole.User, "not-allowed", 2000, 1000, true)]
     [InlineData(CloudPlan.Pro, CloudRole.User, "gpt-image-2", 4000, 3000, false)]
     [InlineData(CloudPlan.Free, CloudRole.Admin, "gpt-image-2", 8000, 8000, true)]
     public void EvaluateRender_RefusesOnlyResolutionOverPlanMegapixels(CloudPlan plan, CloudRole role, string model, int width, int height, bool allowed)

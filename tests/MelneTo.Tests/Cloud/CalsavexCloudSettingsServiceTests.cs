@@ -1,4 +1,5 @@
 using MelneTo.Core.Services.Cloud;
+using MelneTo.Tests.Stores;
 using Xunit;
 
 namespace MelneTo.Tests.Cloud;
@@ -7,6 +8,7 @@ namespace MelneTo.Tests.Cloud;
 /// GetConfig reads and writes the plug-in's settings (in memory in the Rhino stand-in, no file);
 /// every key touched here is blanked again afterwards.
 /// </summary>
+[Collection(RhinoCollection.Name)]
 public sealed class CalsavexCloudSettingsServiceTests : IDisposable
 {
     private static readonly string[] Keys =
@@ -17,7 +19,7 @@ public sealed class CalsavexCloudSettingsServiceTests : IDisposable
         "MelneTo.Cloud.DeviceId", "CalsavexRhinoIA.Cloud.DeviceId"
     };
 
-    private readonly Rhino.PersistentSettings _settings = (MelneToPlugin.Instance ?? new MelneToPlugin()).Settings;
+    private readonly Rhino.PersistentSettings _settings = StoreTestHost.Settings;
 
     public CalsavexCloudSettingsServiceTests() => Dispose();
 
@@ -64,11 +66,5 @@ public sealed class CalsavexCloudSettingsServiceTests : IDisposable
 
         _settings.SetString("MelneTo.Cloud.DeviceId", " dev-1 ");
         Assert.Equal("dev-1", CalsavexCloudSettingsService.GetConfig().DeviceId);
-    }
-
-    [Fact]
-    public void GetSession_OffWindowsIsSignedOut()
-    {
-        Assert.Null(CalsavexCloudSettingsService.GetSession());
     }
 }

@@ -11,19 +11,39 @@ namespace MelneTo.Tests.Cloud;
 /// </summary>
 internal sealed class LocalCloudServer : IDisposable
 {
-    private readonly HttpListener _listener = new();
+    private readonly HttpListener _listener;
     private readonly ConcurrentDictionary<string, (int Status, string Body, string ContentType)> _routes = new();
 
+    /// <summary>
+    /// The port is probed free and then bound, so a server started at the same moment by another
+    /// test may take it in between; binding is then retried on a fresh port.
+    /// </summary>
     public LocalCloudServer()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        for (var attempt = 1; ; attempt++)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
 
-        BaseUrl = $"http://127.0.0.1:{port}";
-        _listener.Prefixes.Add(BaseUrl + "/");
-        _listener.Start();
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            try
+            {
+                listener.Start();
+            }
+            catch (HttpListenerException) when (attempt < 5)
+            {
+                listener.Close();
+                continue;
+            }
+
+            _listener = listener;
+            BaseUrl = $"http://127.0.0.1:{port}";
+            break;
+        }
+
         _ = Task.Run(ServeAsync);
     }
 

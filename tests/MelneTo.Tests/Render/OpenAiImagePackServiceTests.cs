@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.Net;
 using MelneTo.Services;
 using MelneTo.Tests.Cloud;
 using OpenAiImageEdits;
@@ -21,37 +22,43 @@ public sealed class OpenAiImagePackServiceTests : IDisposable
     private readonly OpenAiImageEditsServer _server = new();
     private readonly OpenAiImagePackService _service = new();
 
-    public OpenAiImagePackServiceTests() => _server.Start();
+    /// <summary>
+    /// The stand-in probes a free port and then binds it, so a server started at the same moment by
+    /// another test may take it in between; starting is then retried on a fresh port.
+    /// </summary>
+    public OpenAiImagePackServiceTests()
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                _server.Start();
+                return;
+            }
+            catch (HttpListenerException) when (attempt < 5)
+            {
+            }
+        }
+    }
 
     public void Dispose() => _server.Dispose();
 
+    /// <summary>gpt-image-1.5 asks for a streamed answer and reports its partial images; gpt-image-2 gets one JSON answer.</summary>
     [Theory]
-    [InlineData("gpt-image-1.5")]
-    [InlineData("gpt-image-2")]
-    public async Task Generate_ReturnsFirstPackImageAtTargetSize(string model)
+    [InlineData("gpt-image-1.5", new[] { "partial_0", "partial_1", "completed" })]
+    [InlineData("gpt-image-2", new string[0])]
+    public async Task Generate_ReturnsFirstPackImageAtTargetSize_AndReportsStreamedPartialImagesExceptForGptImage2(string model, string[] expectedStages)
     {
         using var capture = Canvas(1536, 1024, Brick);
         using var style = Canvas(1536, 1024, Color.Navy);
+        var progress = new ProgressLog();
 
-        var result = await _service.GenerateAsync(Request(new() { capture, style }, model: model));
+        var result = await _service.GenerateAsync(Request(new() { capture, style }, model: model), progress);
 
         using var image = result.Image;
         Assert.Equal((1536, 1024, "1536x1024", model, "render the pack"),
             (image.Width, image.Height, result.ApiSize, result.Model, result.RevisedPrompt));
         Assert.Equal(Brick, image.GetPixel(768, 512));
-    }
-
-    [Theory]
-    [InlineData("gpt-image-1.5", new[] { "partial_0", "partial_1", "completed" })]
-    [InlineData("gpt-image-2", new string[0])]
-    public async Task Generate_ReportsStreamedPartialImagesExceptForGptImage2(string model, string[] expectedStages)
-    {
-        using var capture = Canvas(1536, 1024, Brick);
-        var progress = new ProgressLog();
-
-        var result = await _service.GenerateAsync(Request(new() { capture }, model: model), progress);
-
-        result.Image.Dispose();
         Assert.Equal(expectedStages, progress.Items.Select(p => p.Stage));
         foreach (var report in progress.Items.Where(p => !p.IsCompleted))
         {
@@ -147,17 +154,6 @@ public sealed class OpenAiImagePackServiceTests : IDisposable
         Assert.Equal(message, ex.Message);
     }
 
-    [Fact]
-    public async Task Generate_SurfacesTheServersErrorMessage()
-    {
-        using var capture = Canvas(1536, 1024, Brick);
-
-        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            _service.GenerateAsync(Request(new() { capture }, endpoint: _server.Endpoint.Replace("/edits", "/nope"))));
-
-        Assert.Equal("OpenAI HTTP 404: Unknown path /v1/images/nope.", ex.Message);
-    }
-
     public static TheoryData<string> CompletedStreams => new()
     {
         // The completed event's data split over two data: lines, then a [DONE] event.
@@ -185,6 +181,7 @@ public sealed class OpenAiImagePackServiceTests : IDisposable
         { 200, "text/event-stream", $"data: {{\"type\":\"image_edit.partial_image\",\"b64_json\":\"{AnswerPng()}\"}}\n\n",
             "OpenAI no devolvio imagen final en streaming." },
         { 200, "application/json", "{\"data\":[]}", "OpenAI no devolvio imagen." },
+        { 400, "application/json", "{\"error\":{\"message\":\"Invalid size.\",\"type\":\"invalid_request_error\"}}", "OpenAI HTTP 400: Invalid size." },
         { 502, "text/plain", "Bad gateway\nupstream closed", "OpenAI HTTP 502: Bad gateway upstream closed" }
     };
 

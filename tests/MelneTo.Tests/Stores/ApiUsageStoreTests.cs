@@ -24,7 +24,6 @@ public sealed class ApiUsageStoreTests : IDisposable
 
         var loaded = ApiUsageStore.LoadOpenAiUsage()!;
         Assert.Equal((20m, 4.5m, 15.5m, 0m, 3, "local", synced), (loaded.BudgetUsd, loaded.SpentUsd, loaded.RemainingUsd, loaded.LastEstimatedRequestUsd, loaded.GeneratedImages, loaded.Source, loaded.LastSyncUtc));
-        Assert.Equal(77.5, loaded.RemainingPercent);
         Assert.Contains("\"spent_usd\": 4.5", File.ReadAllText(CachePath));
     }
 

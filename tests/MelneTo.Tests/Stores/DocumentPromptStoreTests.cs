@@ -1,3 +1,4 @@
+using System.Globalization;
 using MelneTo.Models;
 using MelneTo.Services;
 using Rhino;
@@ -41,32 +42,45 @@ public sealed class DocumentPromptStoreTests
         Assert.Empty(DocumentPromptStore.LoadExtraPrompt());
     }
 
+    /// <summary>
+    /// The location text formats numbers and the date with the current culture; the test pins it to
+    /// the invariant one so its expected text holds on a machine set to any language.
+    /// </summary>
     [Fact]
     public void CompilePrompt_AddsRhinoLocationAndSunOnlyWithIncludeLocationAndAnEnabledSun()
     {
-        var doc = StoreTestHost.NewDocument();
-        var sun = doc.RenderSettings.Sun;
-        sun.Enabled = true;
-        sun.SkylightOn = true;
-        sun.TimeZone = 5.5;
-        sun.SetDateTime(new DateTime(2025, 1, 15, 18, 30, 0), DateTimeKind.Local);
-        doc.EarthAnchorPoint.Name = "Valparaíso";
-        doc.EarthAnchorPoint.EarthBasepointLatitude = -33.0472;
-        doc.EarthAnchorPoint.EarthBasepointLongitude = -71.6127;
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        try
+        {
+            var doc = StoreTestHost.NewDocument();
+            var sun = doc.RenderSettings.Sun;
+            sun.Enabled = true;
+            sun.SkylightOn = true;
+            sun.TimeZone = 5.5;
+            sun.SetDateTime(new DateTime(2025, 1, 15, 18, 30, 0), DateTimeKind.Local);
+            doc.EarthAnchorPoint.Name = "Valparaíso";
+            doc.EarthAnchorPoint.EarthBasepointLatitude = -33.0472;
+            doc.EarthAnchorPoint.EarthBasepointLongitude = -71.6127;
 
-        Assert.DoesNotContain("ubicacion", DocumentPromptStore.CompilePrompt());
+            Assert.DoesNotContain("ubicacion", DocumentPromptStore.CompilePrompt());
 
-        DocumentPromptStore.SavePresets(new PromptPresetSettings { IncludeLocation = true });
-        var withLocation = DocumentPromptStore.CompilePrompt();
-        Assert.Contains("Usar ubicacion Rhino", withLocation);
-        Assert.Contains("\"Valparaíso\"", withLocation);
-        Assert.Contains("latitud -33.0472 y longitud -71.6127", withLocation);
-        Assert.Contains("Fecha y hora solar del documento: 2025-01-15 18:30:00. Zona horaria: UTC+5.5.", withLocation);
-        Assert.Contains("Skylight activo", withLocation);
+            DocumentPromptStore.SavePresets(new PromptPresetSettings { IncludeLocation = true });
+            var withLocation = DocumentPromptStore.CompilePrompt();
+            Assert.Contains("Usar ubicacion Rhino", withLocation);
+            Assert.Contains("\"Valparaíso\"", withLocation);
+            Assert.Contains("latitud -33.0472 y longitud -71.6127", withLocation);
+            Assert.Contains("Fecha y hora solar del documento: 2025-01-15 18:30:00. Zona horaria: UTC+5.5.", withLocation);
+            Assert.Contains("Skylight activo", withLocation);
 
-        StoreTestHost.NewDocument();
-        DocumentPromptStore.SavePresets(new PromptPresetSettings { IncludeLocation = true });
-        Assert.DoesNotContain("ubicacion", DocumentPromptStore.CompilePrompt());
+            StoreTestHost.NewDocument();
+            DocumentPromptStore.SavePresets(new PromptPresetSettings { IncludeLocation = true });
+            Assert.DoesNotContain("ubicacion", DocumentPromptStore.CompilePrompt());
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

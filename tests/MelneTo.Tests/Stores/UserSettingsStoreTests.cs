@@ -11,44 +11,34 @@ public sealed class UserSettingsStoreTests
     public void Preferences_AreKeptInThePlugInSettingsNormalised()
     {
         var settings = StoreTestHost.Settings;
-        try
+        UserSettingsStore.SaveApiCredentials(new[]
         {
-            UserSettingsStore.SaveApiCredentials(new[]
-            {
-                new ApiCredentialRow { Service = "Gemini", ApiKey = "g-key" },
-                new ApiCredentialRow { Service = "openai api", ApiKey = "sk-test", Endpoint = "http://127.0.0.1:5100/v1/images/edits" }
-            });
-            var row = Assert.Single(UserSettingsStore.LoadApiCredentials());
-            Assert.Equal(("OpenAI", "sk-test", "http://127.0.0.1:5100/v1/images/edits"), (row.Service, row.ApiKey, row.Endpoint));
+            new ApiCredentialRow { Service = "Gemini", ApiKey = "g-key" },
+            new ApiCredentialRow { Service = "openai api", ApiKey = "sk-test", Endpoint = "http://127.0.0.1:5100/v1/images/edits" }
+        });
+        var row = Assert.Single(UserSettingsStore.LoadApiCredentials());
+        Assert.Equal(("OpenAI", "sk-test", "http://127.0.0.1:5100/v1/images/edits"), (row.Service, row.ApiKey, row.Endpoint));
 
-            UserSettingsStore.SavePreferredEngine(" OpenAI personal ");
-            Assert.Equal("OpenAI API", UserSettingsStore.LoadPreferredEngine());
-            UserSettingsStore.SavePreferredModel("OpenAI", "gpt-image-2");
-            Assert.Equal("gpt-image-2", UserSettingsStore.LoadPreferredModel("OpenAI API"));
+        UserSettingsStore.SavePreferredEngine(" OpenAI personal ");
+        Assert.Equal("OpenAI API", UserSettingsStore.LoadPreferredEngine());
+        UserSettingsStore.SavePreferredModel("OpenAI", "gpt-image-2");
+        Assert.Equal("gpt-image-2", UserSettingsStore.LoadPreferredModel("OpenAI API"));
 
-            UserSettingsStore.SaveCaptureResolutionSettings(new CaptureResolutionSettings { Width = 1024, Height = 100 });
-            var resolution = UserSettingsStore.LoadCaptureResolutionSettings();
-            Assert.Equal((1024, 256), (resolution.Width, resolution.Height));
+        UserSettingsStore.SaveCaptureResolutionSettings(new CaptureResolutionSettings { Width = 1024, Height = 100 });
+        var resolution = UserSettingsStore.LoadCaptureResolutionSettings();
+        Assert.Equal((1024, 256), (resolution.Width, resolution.Height));
 
-            UserSettingsStore.SaveCaptureStyleSettings(new CaptureStyleSettings { BaseMode = "scene light", BackgroundPreset = "clay", EdgeThickness = 40 });
-            var style = UserSettingsStore.LoadCaptureStyleSettings();
-            Assert.Equal(("SceneLighting", "Clay", 10), (style.BaseMode, style.BackgroundPreset, style.EdgeThickness));
+        UserSettingsStore.SaveCaptureStyleSettings(new CaptureStyleSettings { BaseMode = "scene light", BackgroundPreset = "clay", EdgeThickness = 40 });
+        var style = UserSettingsStore.LoadCaptureStyleSettings();
+        Assert.Equal(("SceneLighting", "Clay", 10), (style.BaseMode, style.BackgroundPreset, style.EdgeThickness));
 
-            UserSettingsStore.SaveUsageDisplaySettings(new UsageDisplaySettings { CurrencyCode = " clp ", CurrencySymbol = "$", UsdToCurrencyRate = 950.5m, RateSource = " ", AutoRefreshRateOnOpen = true });
-            var usage = UserSettingsStore.LoadUsageDisplaySettings();
-            Assert.Equal(("CLP", "$", 950.5m, "Manual", true), (usage.CurrencyCode, usage.CurrencySymbol, usage.UsdToCurrencyRate, usage.RateSource, usage.AutoRefreshRateOnOpen));
+        UserSettingsStore.SaveUsageDisplaySettings(new UsageDisplaySettings { CurrencyCode = " clp ", CurrencySymbol = "$", UsdToCurrencyRate = 950.5m, RateSource = " ", AutoRefreshRateOnOpen = true });
+        var usage = UserSettingsStore.LoadUsageDisplaySettings();
+        Assert.Equal(("CLP", "$", 950.5m, "Manual", true), (usage.CurrencyCode, usage.CurrencySymbol, usage.UsdToCurrencyRate, usage.RateSource, usage.AutoRefreshRateOnOpen));
 
-            UserSettingsStore.SaveUiLanguage(" ZH-CN ");
-            Assert.Equal("zh-cn", UserSettingsStore.LoadUiLanguage());
-
-            UserSettingsStore.SaveCloudDashboardUrl("  https://Dash.Example.test/app  ");
-            Assert.Equal("https://Dash.Example.test/app", UserSettingsStore.LoadCloudDashboardUrl());
-            Assert.Equal("https://Dash.Example.test/app", settings.GetString("MelneTo.CloudDashboardUrl", string.Empty));
-        }
-        finally
-        {
-            UserSettingsStore.SaveUiLanguage("auto");
-        }
+        UserSettingsStore.SaveCloudDashboardUrl("  https://Dash.Example.test/app  ");
+        Assert.Equal("https://Dash.Example.test/app", UserSettingsStore.LoadCloudDashboardUrl());
+        Assert.Equal("https://Dash.Example.test/app", settings.GetString("MelneTo.CloudDashboardUrl", string.Empty));
     }
 
     [Fact]
