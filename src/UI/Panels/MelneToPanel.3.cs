@@ -449,7 +449,7 @@ namespace MelneTo.UI.Panels
                 "Portrait" => (1024, 1536),
                 _ => (1536, 1024)
             };
-            _captureResolutionSettings = new CaptureResolutionSettings { Width = width, Height = height }.Normalize();
+            _captureResolutionSettings = new CaptureResolutionSettings { Width = width, Height = height };
             UserSettingsStore.SaveCaptureResolutionSettings(_captureResolutionSettings);
             SetStageStatus($"resolucion del pack: {width} x {height}");
         }
