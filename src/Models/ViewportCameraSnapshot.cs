@@ -87,7 +87,9 @@ public sealed class ViewportCameraSnapshot
 
         if (IsParallelProjection && FrustumLeft < FrustumRight && FrustumBottom < FrustumTop)
         {
-            viewport.SetFrustum(FrustumLeft, FrustumRight, FrustumBottom, FrustumTop, FrustumNear, FrustumFar);
+            var projection = new Rhino.DocObjects.ViewportInfo(viewport);
+            if (projection.SetFrustum(FrustumLeft, FrustumRight, FrustumBottom, FrustumTop, FrustumNear, FrustumFar))
+                viewport.SetViewProjection(projection, false);
         }
     }
 }

@@ -101,12 +101,13 @@ public sealed class RhinoViewport
         return true;
     }
 
-    /// <summary>False (unchanged) unless left &lt; right, bottom &lt; top and near &lt; far.</summary>
-    public bool SetFrustum(double left, double right, double bottom, double top, double nearDistance, double farDistance)
+    /// <summary>Takes the projection, camera location, up and frustum; the target stays where it is.</summary>
+    public bool SetViewProjection(ViewportInfo projection, bool updateTargetLocation)
     {
-        if (!(left < right && bottom < top && nearDistance < farDistance))
-            return false;
-        _frustum = (left, right, bottom, top, nearDistance, farDistance);
+        IsParallelProjection = projection.IsParallelProjection;
+        CameraLocation = projection.CameraLocation;
+        CameraUp = projection.CameraUp;
+        _frustum = projection.Frustum;
         return true;
     }
 

@@ -14,6 +14,33 @@ public sealed class EarthAnchorPoint
     public string Description { get; set; } = string.Empty;
 }
 
+/// <summary>A viewport's projection held apart from it, handed back with RhinoViewport.SetViewProjection.</summary>
+public sealed class ViewportInfo
+{
+    public ViewportInfo(RhinoViewport rhinoViewport)
+    {
+        IsParallelProjection = rhinoViewport.IsParallelProjection;
+        CameraLocation = rhinoViewport.CameraLocation;
+        CameraUp = rhinoViewport.CameraUp;
+        rhinoViewport.GetFrustum(out var left, out var right, out var bottom, out var top, out var near, out var far);
+        Frustum = (left, right, bottom, top, near, far);
+    }
+
+    internal bool IsParallelProjection { get; }
+    internal Point3d CameraLocation { get; }
+    internal Vector3d CameraUp { get; }
+    internal (double Left, double Right, double Bottom, double Top, double Near, double Far) Frustum { get; private set; }
+
+    /// <summary>False (unchanged) unless left &lt; right, bottom &lt; top and near &lt; far.</summary>
+    public bool SetFrustum(double left, double right, double bottom, double top, double nearDistance, double farDistance)
+    {
+        if (!(left < right && bottom < top && nearDistance < farDistance))
+            return false;
+        Frustum = (left, right, bottom, top, nearDistance, farDistance);
+        return true;
+    }
+}
+
 public sealed class ObjectAttributes
 {
     public int LayerIndex { get; set; }

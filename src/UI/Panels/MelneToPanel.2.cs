@@ -635,7 +635,7 @@ namespace MelneTo.UI.Panels
                 }
             }
 
-            var pictures = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
+            var pictures = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyPictures);
             return Directory.Exists(pictures) ? pictures : null;
         }
 

@@ -159,7 +159,7 @@ namespace MelneTo.UI.Panels
                 return;
             }
 
-            var dialog = new SaveFileDialog
+            var dialog = new Microsoft.Win32.SaveFileDialog
             {
                 Filter = "PNG Image|*.png",
                 DefaultExt = ".png",
@@ -288,7 +288,7 @@ namespace MelneTo.UI.Panels
             if (!_developerModeUnlocked || sender is not Button { Tag: PreviewTile tile })
                 return;
 
-            var dialog = new OpenFileDialog
+            var dialog = new Microsoft.Win32.OpenFileDialog
             {
                 Filter = "Imagenes|*.png;*.jpg;*.jpeg;*.bmp"
             };
@@ -329,7 +329,7 @@ namespace MelneTo.UI.Panels
             if (!_developerModeUnlocked || sender is not Button { Tag: PreviewTile tile } || tile.IsPlaceholder)
                 return;
 
-            var dialog = new SaveFileDialog
+            var dialog = new Microsoft.Win32.SaveFileDialog
             {
                 Filter = "PNG Image|*.png",
                 DefaultExt = ".png",

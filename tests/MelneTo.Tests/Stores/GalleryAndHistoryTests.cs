@@ -70,7 +70,9 @@ public sealed class GalleryAndHistoryTests : IDisposable
     {
         var viewport = ActiveViewport(StoreTestHost.NewDocument());
         viewport.ChangeToParallelProjection(true);
-        viewport.SetFrustum(-4, 4, -3, 3, 0, 500);
+        var projection = new Rhino.DocObjects.ViewportInfo(viewport);
+        projection.SetFrustum(-4, 4, -3, 3, 0, 500);
+        viewport.SetViewProjection(projection, false);
         var snapshot = ViewportCameraSnapshot.Capture(viewport);
 
         viewport.ChangeToPerspectiveProjection(true, 35);
