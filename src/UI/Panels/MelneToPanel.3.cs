@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
+using MelneTo.Core.Services.Cloud;
 using MelneTo.Models;
 using MelneTo.Services;
 using MelneTo.UI.Windows;
@@ -40,6 +41,10 @@ namespace MelneTo.UI.Panels
             {
                 string engine = GetSelectedEngine();
                 string model = GetSelectedModel();
+                // The cloud engine runs only with an active licence and a fresh session token,
+                // which ResolveProviderExecution then reads from the session.
+                if (!IsOpenAiPersonalEngine(engine))
+                    await new CalsavexCloudLicenseService("melneto").EnsureAuthorizedServiceAsync(CancellationToken.None).ConfigureAwait(true);
                 var provider = ResolveProviderExecution(engine);
                 int width = _captureResolutionSettings.Width;
                 int height = _captureResolutionSettings.Height;

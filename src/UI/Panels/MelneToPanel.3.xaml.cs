@@ -303,19 +303,34 @@ public partial class MelneToPanel : UserControl
     }
 
     /// <summary>
-    /// Reads the shared session; with one, entitlements and credits come from the cloud, and
-    /// without one (or when the entitlements call fails) the Free plan fallback applies.
+    /// Reads the shared session; with one, the service licence is checked again unless the last
+    /// saved state is active within the trusted validation window, and only an active licence
+    /// brings entitlements and credits from the cloud. Without a session or an active licence (or
+    /// when the entitlements call fails) the Free plan fallback applies.
     /// </summary>
     private async Task RefreshCloudSessionConsistencyAsync()
     {
         var session = CalsavexCloudSettingsService.GetSession();
-        _lastCloudSessionPresent = session != null;
         _cloudAvatarUrl = session?.AvatarUrl ?? string.Empty;
         // The entitlement and credit fields change only once the calls are done, so nothing reads
         // a half-updated state while they run.
         var entitlements = CloudEntitlements.CreateFallback(CloudPlan.Free);
         CalsavexCloudCreditSummary? creditSummary = null;
-        if (session != null)
+        if (session != null && !(CalsavexCloudSettingsService.IsValidationTrustedWindow() && CalsavexCloudSettingsService.GetLastLicenseState().IsActive))
+        {
+            try
+            {
+                var (_, service) = await new CalsavexCloudLicenseService("melneto").EnsureAuthorizedServiceAsync(CancellationToken.None).ConfigureAwait(true);
+                CalsavexCloudSettingsService.SaveLastLicenseState(true, service.License.LicenseStatus);
+            }
+            catch (Exception ex)
+            {
+                CalsavexCloudSettingsService.SaveLastLicenseState(false, ex.Message);
+                RhinoApp.WriteLine("[MelneTo][CloudLicense] " + ex);
+            }
+        }
+
+        if (session != null && CalsavexCloudSettingsService.GetLastLicenseState().IsActive)
         {
             try
             {
@@ -355,7 +370,9 @@ public partial class MelneToPanel : UserControl
         }
 
         // Credits load only when the service accepted the session, so they mark active access.
-        SetCloudStatus(UiText.T(_latestCloudCreditSummary != null ? "cloud.status.activeAccess" : "cloud.status.sessionDetected"));
+        SetCloudStatus(UiText.T(!CalsavexCloudSettingsService.GetLastLicenseState().IsActive
+            ? "cloud.status.notAuthorized"
+            : _latestCloudCreditSummary != null ? "cloud.status.activeAccess" : "cloud.status.sessionDetected"));
         SetNamedTextBlockText("CloudUserNameTextBlock", string.IsNullOrWhiteSpace(session.DisplayName) ? UiText.T("cloud.user.activeSession") : session.DisplayName);
         SetNamedTextBlockText("CloudUserEmailTextBlock", string.IsNullOrWhiteSpace(session.Email) ? UiText.T("cloud.user.authenticatedAccount") : session.Email);
         SetNamedTextBlockText("CloudFooterTextBlock", UiText.T("cloud.footer.format", string.IsNullOrWhiteSpace(session.Email) ? UiText.T("cloud.user.activeSession") : session.Email));
