@@ -13,12 +13,12 @@ public sealed class CaptureStyleSettings
     /// <summary>
     /// Canonical base modes; the capture service resolves any other name to Shaded.
     /// </summary>
-    private static readonly string[] BaseModes =
+    internal static readonly string[] BaseModes =
     {
         "Shaded", "Monochrome", "Ambient Occlusion", "Ghosted", "Rendered", "SceneLighting"
     };
 
-    private static readonly string[] ColorPresets =
+    internal static readonly string[] ColorPresets =
     {
         "Rhino Monochrome", "Dark", "White", "Black", "WarmGray", "Clay", "BlueGray"
     };

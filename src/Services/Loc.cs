@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -13,8 +14,10 @@ public static class Loc
     /// <summary>
     /// Walks the logical and visual trees below the root and passes every caption through
     /// UiText.TranslateSourceText: TextBlock text, string Content, Header and ToolTip, and the
-    /// window title. Text boxes and data-bound values are left alone. Already translated captions
-    /// map back to their key, so running it again (for example after a language change) is safe.
+    /// window title. Text boxes and data-bound values are left alone. Each caption is remembered
+    /// with the text it first had, so running it again (for example after a language change)
+    /// translates from that text, not from a translation that may not map back to its key; a
+    /// caption that code has replaced since is taken as the new first text.
     /// </summary>
     public static void AutoLocalize(FrameworkElement root)
     {
@@ -77,8 +80,16 @@ public static class Loc
         if (target.GetValue(property) is not string text || string.IsNullOrWhiteSpace(text))
             return;
 
-        var translated = UiText.TranslateSourceText(text);
+        var captions = SourceCaptions.GetOrCreateValue(target);
+        var source = captions.TryGetValue(property, out var known) && string.Equals(known.Shown, text, StringComparison.Ordinal)
+            ? known.Source
+            : text;
+        var translated = UiText.TranslateSourceText(source);
+        captions[property] = (source, translated);
         if (!string.Equals(translated, text, StringComparison.Ordinal))
             target.SetValue(property, translated);
     }
+
+    /// <summary>Per element and property: the caption's first text and the text last shown for it.</summary>
+    private static readonly ConditionalWeakTable<DependencyObject, Dictionary<DependencyProperty, (string Source, string Shown)>> SourceCaptions = new();
 }

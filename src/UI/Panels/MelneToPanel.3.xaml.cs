@@ -141,6 +141,7 @@ public partial class MelneToPanel : UserControl
         {
             Loc.AutoLocalize(this);
             ApplyPromptPresetButtonContents();
+            RefreshRhinoContextAvailability(false);
             SetTiles(_tiles.ToList());
             UpdateCloudSessionUi();
             UpdatePromptButton();

@@ -17,6 +17,7 @@ public partial class PreviewLightboxWindow : Window
     private string _activeTileKey = string.Empty;
     private Action<TilePromptData>? _saveTilePrompt;
     private Action<string>? _saveOptionalPrompt;
+    private Action<CaptureStyleSettings>? _applyCaptureStyle;
     private bool _updatingOptionalPrompt;
     private ImageSource? _contentImage;
     private string _sourceTitle = string.Empty;
@@ -86,12 +87,47 @@ public partial class PreviewLightboxWindow : Window
     }
 
     /// <summary>
-    /// Only visibility is applied here; the settings and callback arguments are not stored.
+    /// Fills the editor from the settings (normalized, so every name is one of the listed values)
+    /// and keeps the callback that the apply button hands the edited settings to.
     /// </summary>
     public void SetCaptureStyleEditor(bool visible, CaptureStyleSettings settings, Action<CaptureStyleSettings> applyCallback)
     {
+        _applyCaptureStyle = applyCallback;
+        CaptureStyleSettings style = (settings ?? CaptureStyleSettings.CreateDefault()).Normalize();
+        CaptureBaseModeComboBox.ItemsSource = CaptureStyleSettings.BaseModes;
+        CaptureBaseModeComboBox.SelectedItem = style.BaseMode;
+        CaptureBackgroundComboBox.ItemsSource = CaptureStyleSettings.ColorPresets;
+        CaptureBackgroundComboBox.SelectedItem = style.BackgroundPreset;
+        CaptureObjectColorComboBox.ItemsSource = CaptureStyleSettings.ColorPresets;
+        CaptureObjectColorComboBox.SelectedItem = style.ObjectColorPreset;
+        CaptureEdgeColorComboBox.ItemsSource = CaptureStyleSettings.ColorPresets;
+        CaptureEdgeColorComboBox.SelectedItem = style.EdgeColorPreset;
+        CaptureCurveColorComboBox.ItemsSource = CaptureStyleSettings.ColorPresets;
+        CaptureCurveColorComboBox.SelectedItem = style.CurveColorPreset;
+        CaptureDisableTransparencyCheckBox.IsChecked = style.DisableTransparency;
+        CaptureShowSurfaceEdgesCheckBox.IsChecked = style.ShowSurfaceEdges;
+        CaptureShowCurvesCheckBox.IsChecked = style.ShowCurves;
+        CaptureEdgeThicknessSlider.Value = style.EdgeThickness;
+        CaptureCurveThicknessSlider.Value = style.CurveThickness;
         CaptureStyleEditorBorder.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
         AdjustWindowWidthToImage();
+    }
+
+    private void OnApplyCaptureStyleClick(object sender, RoutedEventArgs e)
+    {
+        _applyCaptureStyle?.Invoke(new CaptureStyleSettings
+        {
+            BaseMode = CaptureBaseModeComboBox.SelectedItem as string ?? string.Empty,
+            BackgroundPreset = CaptureBackgroundComboBox.SelectedItem as string ?? string.Empty,
+            ObjectColorPreset = CaptureObjectColorComboBox.SelectedItem as string ?? string.Empty,
+            EdgeColorPreset = CaptureEdgeColorComboBox.SelectedItem as string ?? string.Empty,
+            CurveColorPreset = CaptureCurveColorComboBox.SelectedItem as string ?? string.Empty,
+            DisableTransparency = CaptureDisableTransparencyCheckBox.IsChecked == true,
+            ShowSurfaceEdges = CaptureShowSurfaceEdgesCheckBox.IsChecked == true,
+            ShowCurves = CaptureShowCurvesCheckBox.IsChecked == true,
+            EdgeThickness = (int)Math.Round(CaptureEdgeThicknessSlider.Value),
+            CurveThickness = (int)Math.Round(CaptureCurveThicknessSlider.Value)
+        });
     }
 
     public void SetTilePromptEditor(string tileKey, TilePromptData tileData, Action<TilePromptData> saveCallback)
