@@ -38,8 +38,6 @@ public sealed class MeshFaceList : MeshList<MeshFace>
     {
     }
 
-    public int AddFace(int vertex1, int vertex2, int vertex3) => AddItem(new MeshFace(vertex1, vertex2, vertex3, vertex3));
-
     public int AddFace(int vertex1, int vertex2, int vertex3, int vertex4) => AddItem(new MeshFace(vertex1, vertex2, vertex3, vertex4));
 }
 

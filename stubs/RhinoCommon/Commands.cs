@@ -5,15 +5,12 @@ namespace Rhino.Commands;
 public enum Result
 {
     Success,
-    Cancel,
-    Nothing,
     Failure
 }
 
 public enum RunMode
 {
-    Interactive,
-    Scripted
+    Interactive
 }
 
 public abstract class Command

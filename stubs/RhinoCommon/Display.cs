@@ -595,8 +595,6 @@ public abstract class VisualAnalysisMode
 {
     public enum AnalysisStyle
     {
-        Wireframe = 1,
-        Texture = 2,
         FalseColor = 4
     }
 
@@ -652,7 +650,6 @@ public abstract class VisualAnalysisMode
 public class DisplayConduit
 {
     private static readonly List<DisplayConduit> EnabledConduits = new();
-    private bool _enabled;
 
     protected DisplayConduit()
     {
@@ -660,12 +657,10 @@ public class DisplayConduit
 
     public bool Enabled
     {
-        get => _enabled;
         set
         {
             lock (EnabledConduits)
             {
-                _enabled = value;
                 EnabledConduits.Remove(this);
                 if (value)
                     EnabledConduits.Add(this);

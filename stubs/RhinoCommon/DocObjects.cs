@@ -11,7 +11,7 @@ public sealed class EarthAnchorPoint
     public double EarthBasepointLatitude { get; set; }
     public double EarthBasepointLongitude { get; set; }
     public string Name { get; set; } = string.Empty;
-    public string Description { get; set; } = string.Empty;
+    public string Description { get; } = string.Empty;
 }
 
 /// <summary>A viewport's projection held apart from it, handed back with RhinoViewport.SetViewProjection.</summary>

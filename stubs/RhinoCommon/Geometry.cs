@@ -96,8 +96,6 @@ public struct Vector3d
     public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
     public static Vector3d operator *(Vector3d v, double t) => new(v.X * t, v.Y * t, v.Z * t);
     public static Vector3d operator +(Vector3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-    public static Vector3d operator -(Vector3d v) => new(-v.X, -v.Y, -v.Z);
-    public static implicit operator Vector3d(Vector3f v) => new(v.X, v.Y, v.Z);
     public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
 }
 
@@ -264,13 +262,6 @@ public sealed class LineCurve : Curve
     }
 }
 
-public sealed class PolylineCurve : Curve
-{
-    public PolylineCurve(IEnumerable<Point3d> points) : base(points)
-    {
-    }
-}
-
 public struct MeshFace
 {
     public MeshFace(int a, int b, int c, int d)
@@ -284,11 +275,9 @@ public struct MeshFace
     public int A { get; }
     public int B { get; }
     public int C { get; }
-    /// <summary>Equal to C for a triangle.</summary>
     public int D { get; }
-    public bool IsQuad => C != D;
 
-    internal int[] Corners => IsQuad ? new[] { A, B, C, D } : new[] { A, B, C };
+    internal int[] Corners => new[] { A, B, C, D };
 }
 
 public sealed class Mesh : GeometryBase
@@ -360,8 +349,9 @@ public sealed class HiddenLineDrawing : IDisposable
         {
             if (geometry is Curve curve)
             {
-                var samples = Enumerable.Range(0, (int)curve.Domain.T1 + 1).Select(i => Moved(curve.PointAt(i), xform));
-                drawing._segments.Add(new HiddenLineDrawingSegment(new PolylineCurve(samples)));
+                var samples = Enumerable.Range(0, (int)curve.Domain.T1 + 1).Select(i => Moved(curve.PointAt(i), xform)).ToArray();
+                for (var i = 1; i < samples.Length; i++)
+                    drawing._segments.Add(new HiddenLineDrawingSegment(new LineCurve(samples[i - 1], samples[i])));
                 continue;
             }
 
@@ -398,11 +388,8 @@ public sealed class HiddenLineDrawingSegment
 {
     public enum Visibility
     {
-        Unset,
         Visible,
-        Hidden,
-        Projecting,
-        Clipped
+        Projecting
     }
 
     internal HiddenLineDrawingSegment(Curve curve) => CurveGeometry = curve;

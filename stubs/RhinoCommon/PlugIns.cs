@@ -8,9 +8,7 @@ namespace Rhino.PlugIns;
 
 public enum LoadReturnCode
 {
-    Success,
-    ErrorShowDialog,
-    ErrorNoDialog
+    Success
 }
 
 public abstract class PlugIn
@@ -34,7 +32,7 @@ public abstract class PlugIn
     /// <summary>
     /// Finds the PlugIn subclass whose [Guid] is the id among the loaded assemblies, constructs it,
     /// runs OnLoad and registers its assembly's commands. False when no such plug-in is loaded or
-    /// its construction or OnLoad fails (reported on the command line); a plug-in already loaded
+    /// its construction or OnLoad throws (reported on the command line); a plug-in already loaded
     /// returns true without running again.
     /// </summary>
     public static bool LoadPlugIn(Guid pluginId)
@@ -57,11 +55,7 @@ public abstract class PlugIn
             try
             {
                 plugIn = (PlugIn)Activator.CreateInstance(type)!;
-                if (plugIn.OnLoad(ref errorMessage) != LoadReturnCode.Success)
-                {
-                    RhinoApp.WriteLine($"Unable to load {type.Name} plug-in: {errorMessage}");
-                    return false;
-                }
+                plugIn.OnLoad(ref errorMessage);
             }
             catch (Exception ex)
             {

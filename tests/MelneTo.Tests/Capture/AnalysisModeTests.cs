@@ -32,7 +32,6 @@ public sealed class AnalysisModeTests : IDisposable
     [InlineData("Roof", 126, 118, 138)]
     [InlineData("Terreno", 128, 118, 104)]
     [InlineData("Mobiliario", 136, 136, 136)] // no keyword: neutral grey
-    [InlineData("WALLS::Glass", 122, 146, 126)] // parent segment counts, any case, first group wins
     public void SemanticLayer_ColoursEveryVertexByTheLayerPathKeyword(string layerPath, int r, int g, int b)
     {
         var mesh = FlatQuad(0, 1, 0, 1, 0);

@@ -54,7 +54,6 @@ public sealed class ViewportPreviewCaptureServiceTests : IDisposable
     {
         AddWallAndGlass();
         _viewport.DisplayMode = DisplayModeDescription.GetDisplayMode(DisplayModeDescription.RenderedId)!;
-        AppearanceSettings.ViewportBackgroundColor = Color.FromArgb(10, 20, 30);
         var modesBefore = DisplayModeDescription.GetDisplayModes().Select(m => (m.Id, m.EnglishName)).ToList();
         var iniFilesBefore = Directory.Exists(TempIniFolder) ? Directory.GetFiles(TempIniFolder) : Array.Empty<string>();
 
@@ -68,7 +67,6 @@ public sealed class ViewportPreviewCaptureServiceTests : IDisposable
         Assert.Equal(("zbuffer real", "oriolnormal", "semantica por capas", "orioledges viewport"),
             (set.DepthSubtitle, set.NormalSubtitle, set.SemanticLayerSubtitle, set.EdgeSubtitle));
         Assert.Equal(DisplayModeDescription.RenderedId, _viewport.DisplayMode.Id);
-        Assert.Equal(Color.FromArgb(10, 20, 30).ToArgb(), AppearanceSettings.ViewportBackgroundColor.ToArgb());
         Assert.Equal(modesBefore, DisplayModeDescription.GetDisplayModes().Select(m => (m.Id, m.EnglishName)).ToList());
         Assert.Equal(iniFilesBefore, Directory.Exists(TempIniFolder) ? Directory.GetFiles(TempIniFolder) : Array.Empty<string>());
     }

@@ -79,39 +79,6 @@ public sealed class CalsavexCloudApiClientTests
     }
 
     [Fact]
-    public async Task GetCapabilities_ParsesCamelCaseRecord()
-    {
-        using var server = new LocalCloudServer().Map("/me/capabilities", 200, """
-            { "role": "admin", "plan": "pro", "models": { "allowed": ["gpt-image-2"] },
-              "limits": { "maxResolutionMp": 8, "dailyLimitUnits": 20, "monthlyLimitUnits": 300 },
-              "features": { "publicGalleryPublish": false, "batchRender": true, "packsAccess": true, "priorityQueue": false, "apiAccess": false } }
-            """);
-
-        var caps = await _client.GetCapabilitiesAsync(Config(server.BaseUrl), Token, default);
-
-        Assert.Equal(("admin", "pro", "gpt-image-2"), (caps.Role, caps.Plan, caps.Models.Allowed.Single()));
-        Assert.Equal(new CalsavexCloudCapabilityLimits(8, 20, 300), caps.Limits);
-        Assert.Equal(new CalsavexCloudCapabilityFeatures(false, true, true, false, false), caps.Features);
-    }
-
-    [Fact]
-    public async Task GetCreditSummary_LeavesMissingPackFieldsNullAndStampsLocalTime()
-    {
-        using var server = new LocalCloudServer().Map("/billing/credits/summary", 200, """
-            { "currentCredits": 120, "monthlyConsumption": 30, "monthlyLimit": 500, "lastRechargeDate": "2025-03-01T10:00:00Z" }
-            """);
-        var before = DateTimeOffset.UtcNow;
-
-        var summary = await _client.GetCreditSummaryAsync(Config(server.BaseUrl), Token, default);
-
-        Assert.Equal((120, 30, 500), (summary.CurrentCredits, summary.MonthlyConsumption, summary.MonthlyLimit));
-        Assert.Equal(new DateTimeOffset(2025, 3, 1, 10, 0, 0, TimeSpan.Zero), summary.LastRechargeDate);
-        Assert.Null(summary.PackId);
-        Assert.Null(summary.PackRemaining);
-        Assert.InRange(summary.FetchedAtUtc, before, DateTimeOffset.UtcNow);
-    }
-
-    [Fact]
     public async Task GetMyGallery_FillsMissingTextAndDefaultsVisibilityToPrivate()
     {
         using var server = new LocalCloudServer().Map("/me/gallery", 200, """

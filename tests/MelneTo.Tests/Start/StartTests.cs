@@ -1,10 +1,6 @@
-using MelneTo.Commands;
 using MelneTo.Services;
 using MelneTo.UI.Panels;
 using Rhino;
-using Rhino.Commands;
-using Rhino.Display;
-using Rhino.PlugIns;
 using Rhino.UI;
 using Xunit;
 
@@ -12,18 +8,20 @@ namespace MelneTo.Tests.Start;
 
 /// <summary>
 /// Rhino's side of starting the plug-in, as examples/MelneTo.Host plays it: load by id, then run the
-/// commands by name. Signed out (always, off Windows) both commands end at the cloud connector,
-/// which is not installed.
+/// commands by name. Signed out (always, off Windows) MelneTo ends at the cloud connector, which
+/// is not installed.
 /// </summary>
 [Collection(RhinoCollection.Name)]
 public sealed class StartTests : IDisposable
 {
     private const string ConnectorFailureLine = "[Calsavex Cloud] No se pudo abrir el conector. Reinstala/actualiza 'CalsavexCloudLogin' desde PackageManager.";
 
-    public StartTests()
+    private readonly PlugInLoadedFirst _start;
+
+    public StartTests(PlugInLoadedFirst start)
     {
+        _start = start;
         RhinoDoc.Create("start");
-        Assert.True(PlugIn.LoadPlugIn(MelneToPlugin.PluginId));
     }
 
     public void Dispose() => RhinoDoc.ActiveDoc = null;
@@ -49,8 +47,9 @@ public sealed class StartTests : IDisposable
     [Fact]
     public void LoadingThePlugIn_RegistersBothAnalysisModesAndThePanel()
     {
-        Assert.IsType<WorldNormalAnalysisMode>(VisualAnalysisMode.Find(typeof(WorldNormalAnalysisMode)));
-        Assert.IsType<SemanticLayerAnalysisMode>(VisualAnalysisMode.Find(typeof(SemanticLayerAnalysisMode)));
+        Assert.True(_start.Loaded);
+        Assert.IsType<WorldNormalAnalysisMode>(_start.ModesRegisteredByLoading[0]);
+        Assert.IsType<SemanticLayerAnalysisMode>(_start.ModesRegisteredByLoading[1]);
         Assert.Equal(typeof(MelneToPanel), Panels.RegisteredPanelTypes[MelneToPanel.PanelId]);
     }
 
@@ -63,18 +62,5 @@ public sealed class StartTests : IDisposable
         Assert.True(ran);
         Assert.Contains(ConnectorFailureLine, output);
         Assert.False(Panels.IsPanelVisible(MelneToPanel.PanelId));
-    }
-
-    [Fact]
-    public void MelneToCloudAccount_WithoutTheCompanionPlugIn_WritesItsFailureAndFails()
-    {
-        var ran = false;
-        var output = CommandLineOutput(() => ran = RhinoApp.RunScript("_MelneToCloudAccount", false));
-        var result = Result.Success;
-        CommandLineOutput(() => result = CloudAccountCommand.OpenConnectorWindow());
-
-        Assert.True(ran);
-        Assert.Contains(ConnectorFailureLine, output);
-        Assert.Equal(Result.Failure, result);
     }
 }

@@ -27,25 +27,39 @@ public sealed class DocumentReferenceImageStoreTests : IDisposable
         Assert.False(Assert.Single(DocumentReferenceImageStore.LoadEntries()).IsSelected);
 
         var exported = Path.Combine(folder, "export.png");
-        Assert.True(DocumentReferenceImageStore.TryExportToFile(2, exported));
-        using (var image = new Bitmap(exported))
+        AssertExportIsTheGreenCentreBand(exported);
+
+        // The same bands stacked: the crop of a taller source keeps the middle rows.
+        var tall = Path.Combine(folder, "interior.png");
+        using (var bitmap = new Bitmap(100, 300))
+        using (var graphics = Graphics.FromImage(bitmap))
         {
-            Assert.Equal(new Size(100, 100), image.Size);
-            foreach (var x in new[] { 2, 50, 97 })
-            {
-                var pixel = image.GetPixel(x, 50);
-                Assert.True(pixel.G > 200 && pixel.R < 40 && pixel.B < 40, $"pixel {x} is {pixel}"); // only the centre band survives
-            }
+            graphics.Clear(Color.Red);
+            graphics.FillRectangle(Brushes.Lime, 0, 100, 100, 100);
+            graphics.FillRectangle(Brushes.Blue, 0, 200, 100, 100);
+            bitmap.Save(tall, System.Drawing.Imaging.ImageFormat.Png);
         }
 
-        var tall = StoreTestHost.WritePng(Path.Combine(folder, "interior.png"), 300, (Color.White, 100));
         DocumentReferenceImageStore.SaveOrReplace(2, tall, 100, 100);
         var replaced = Assert.Single(DocumentReferenceImageStore.LoadEntries());
         Assert.Equal((2, "interior", true), (replaced.SlotIndex, replaced.Title, replaced.IsSelected));
+        AssertExportIsTheGreenCentreBand(exported);
 
         DocumentReferenceImageStore.Remove(2);
         Assert.Empty(DocumentReferenceImageStore.LoadEntries());
         Assert.False(DocumentReferenceImageStore.TryExportToFile(2, exported));
+    }
+
+    private static void AssertExportIsTheGreenCentreBand(string exported)
+    {
+        Assert.True(DocumentReferenceImageStore.TryExportToFile(2, exported));
+        using var image = new Bitmap(exported);
+        Assert.Equal(new Size(100, 100), image.Size);
+        foreach (var corner in new[] { 2, 50, 97 })
+        {
+            var pixel = image.GetPixel(corner, corner);
+            Assert.True(pixel.G > 200 && pixel.R < 40 && pixel.B < 40, $"pixel {corner},{corner} is {pixel}"); // only the centre band survives
+        }
     }
 
     [Fact]

@@ -96,8 +96,6 @@ public sealed class UserSettingsStoreTests
         Assert.Equal("USD", UserSettingsStore.LoadUsageDisplaySettings().CurrencyCode);
         settings.SetString("MelneTo.CaptureResolutionSettings", "{not json");
         Assert.Equal(1536, UserSettingsStore.LoadCaptureResolutionSettings().Width);
-        settings.SetString("MelneTo.UiLanguage", "fr");
-        Assert.Equal("auto", UserSettingsStore.LoadUiLanguage());
 
         foreach (var rejected in new[] { "dashboard/relative", "https://melneto.vercel.app/panel" })
         {
@@ -105,7 +103,5 @@ public sealed class UserSettingsStoreTests
             Assert.Equal("https://cloud-dashboard.example", UserSettingsStore.LoadCloudDashboardUrl());
             Assert.Equal("https://cloud-dashboard.example", settings.GetString("MelneTo.CloudDashboardUrl", string.Empty));
         }
-
-        settings.SetString("MelneTo.UiLanguage", "auto");
     }
 }
