@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 namespace MelneTo.Commands
 {
     [System.Runtime.InteropServices.Guid("ec2d5f13-bc3b-4621-b4d9-33b018f41abd")]
+    [CommandStyle(Style.ScriptRunner)]
     public sealed class CloudAccountCommand : Command
     {
         /// <summary>

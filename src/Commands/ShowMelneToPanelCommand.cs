@@ -7,6 +7,7 @@ using MelneTo.UI.Panels;
 namespace MelneTo.Commands
 {
     [System.Runtime.InteropServices.Guid("ac1eb86a-0081-4f89-a0be-64e7f26ff574")]
+    [CommandStyle(Style.ScriptRunner)]
     public sealed class ShowMelneToPanelCommand : Command
     {
         public override string EnglishName => "MelneTo";
@@ -18,10 +19,9 @@ namespace MelneTo.Commands
             var session = CalsavexCloudSettingsService.GetSession();
             if (session is null)
             {
-                // Returns Success even when the connector fails to open, since that method already
-                // reports its own error.
-                CloudAccountCommand.OpenConnectorWindow();
-                return Result.Success;
+                // The connector's result is returned, so a connector that fails to open is a
+                // failed command; that method has already reported its own error.
+                return CloudAccountCommand.OpenConnectorWindow();
             }
 
             Panels.OpenPanel(MelneToPanel.PanelId);

@@ -21,7 +21,12 @@ public static class DocumentReferenceImageStore
     private const string Entry = "I2I.ReferenceImages";
     public const int SlotCount = 6;
 
-    public static IReadOnlyList<ReferenceImageSlotEntry> LoadEntries()
+    /// <summary>
+    /// A list that cannot be read, or an older file entry that cannot be moved inline, gives an
+    /// empty list, or an exception when <paramref name="throwOnError"/> is set, so a writer never
+    /// saves over entries it could not read.
+    /// </summary>
+    public static IReadOnlyList<ReferenceImageSlotEntry> LoadEntries(bool throwOnError = false)
     {
         var doc = RhinoDoc.ActiveDoc;
         if (doc is null)
@@ -82,7 +87,7 @@ public static class DocumentReferenceImageStore
 
             return normalized;
         }
-        catch
+        catch when (!throwOnError)
         {
             return Array.Empty<ReferenceImageSlotEntry>();
         }
@@ -117,8 +122,9 @@ public static class DocumentReferenceImageStore
         }
 
         // The slot is removed and then added again instead of being edited in place, so the saved
-        // list holds one entry per slot from this call.
-        var entries = LoadEntries().ToList();
+        // list holds one entry per slot from this call. A stored list that cannot be read throws,
+        // and is left as it is.
+        var entries = LoadEntries(throwOnError: true).ToList();
         var existing = entries.FirstOrDefault(e => e.SlotIndex == slotIndex);
         if (existing is not null)
         {

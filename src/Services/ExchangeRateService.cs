@@ -49,9 +49,8 @@ public static class ExchangeRateService
 
     /// <summary>
     /// The code is trimmed and upper-cased, and the rate means units of that currency per 1 USD.
-    /// Frankfurter is tried first. The fallback is used only when Frankfurter returns a failure
-    /// result, so a network exception or timeout there is thrown to the caller without trying the
-    /// second source.
+    /// Frankfurter is tried first. The fallback is used when Frankfurter returns a failure result
+    /// or throws, as on a network error, a timeout or a malformed body.
     /// </summary>
     public static async Task<ExchangeRateResult> TryGetUsdRateAsync(string currencyCode)
     {
@@ -67,7 +66,16 @@ public static class ExchangeRateService
             return ExchangeRateResult.Success(1m, "api.frankfurter.dev", DateTime.UtcNow);
         }
 
-        var primary = await TryGetFromFrankfurterAsync(code).ConfigureAwait(false);
+        ExchangeRateResult primary;
+        try
+        {
+            primary = await TryGetFromFrankfurterAsync(code).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            primary = ExchangeRateResult.Fail(ex.Message);
+        }
+
         if (primary.IsSuccess)
         {
             return primary;

@@ -325,7 +325,9 @@ public sealed class OpenAiImagePackService
             var type = typeEl.GetString() ?? string.Empty;
             if (string.Equals(type, "image_edit.partial_image", StringComparison.OrdinalIgnoreCase))
             {
-                var partialBytes = TryDecodeImage(root);
+                // Decoded only for a receiver, which takes the bitmap; with none it would be left
+                // undisposed.
+                var partialBytes = progress is null ? null : TryDecodeImage(root);
                 if (partialBytes != null)
                 {
                     int? index = root.TryGetProperty("partial_image_index", out var idxEl) && idxEl.TryGetInt32(out var idxVal)

@@ -172,7 +172,8 @@ namespace MelneTo.Services
             ApplyBrush(element, Shape.FillProperty);
             ApplyBrush(element, Shape.StrokeProperty);
 
-            var childCount = VisualTreeHelper.GetChildrenCount(element);
+            // Only visuals have visual children; a logical-only child such as a Run has none.
+            var childCount = element is Visual or System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetChildrenCount(element) : 0;
             for (var i = 0; i < childCount; i++)
             {
                 ApplyPalette(VisualTreeHelper.GetChild(element, i), visited);

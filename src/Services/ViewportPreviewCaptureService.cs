@@ -41,6 +41,7 @@ public sealed class ViewportPreviewCaptureService
         // Taken before any pass changes the display mode. The snapshot reflects the view exactly
         // as the user left it.
         var originalView = Models.ViewportCameraSnapshot.Capture(view.ActiveViewport);
+        var userMode = view.ActiveViewport.DisplayMode;
         var style = (captureStyleSettings ?? Models.CaptureStyleSettings.CreateDefault()).Normalize();
         // Monochrome is preferred, then Shaded. If neither resolves by id or by name, no pass can
         // run, so the capture stops here.
@@ -88,10 +89,10 @@ public sealed class ViewportPreviewCaptureService
         var semanticDiagnostic = string.Empty;
         var semanticLayers = captureOverlay.ExecuteWithoutOverlay(() =>
             BuildSemanticLayerColor(doc, captureSession, width, height, monochrome, out semanticDiagnostic));
-        // Runs after the layer-colour pass, so the viewport still holds the last mode the session
-        // set. The session never restores the user's mode between passes; only Dispose does.
+        // Runs after the layer-colour pass, which leaves its own mode and black background on the
+        // viewport, so the main image is taken back in the user's mode and background.
         var main = captureOverlay.ExecuteWithoutOverlay(() =>
-            captureSession.CaptureCurrent(width, height)
+            captureSession.CaptureMode(width, height, userMode)
             ?? throw new InvalidOperationException("No se pudo capturar la vista activa."));
         semanticWatch.Stop();
 
@@ -304,7 +305,10 @@ public sealed class ViewportPreviewCaptureService
             return null!;
 
         if (bitmap.Width != width || bitmap.Height != height)
-            return ResizeAndCrop(bitmap, width, height);
+        {
+            using (bitmap)
+                return ResizeAndCrop(bitmap, width, height);
+        }
 
         return bitmap;
     }

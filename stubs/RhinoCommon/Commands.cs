@@ -13,6 +13,22 @@ public enum RunMode
     Interactive
 }
 
+[Flags]
+public enum Style
+{
+    None = 0,
+    ScriptRunner = 2
+}
+
+/// <summary>Only a command with <see cref="Style.ScriptRunner"/> may run scripts while it runs.</summary>
+[AttributeUsage(AttributeTargets.Class)]
+public sealed class CommandStyleAttribute : Attribute
+{
+    public CommandStyleAttribute(Style styles) => Styles = styles;
+
+    public Style Styles { get; }
+}
+
 public abstract class Command
 {
     private static readonly Dictionary<string, Command> Registered = new(StringComparer.OrdinalIgnoreCase);
@@ -25,7 +41,25 @@ public abstract class Command
 
     protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
 
-    internal Result Run(RhinoDoc doc, RunMode mode) => RunCommand(doc, mode);
+    /// <summary>The command running now, if any; RhinoApp.RunScript asks it for the ScriptRunner style.</summary>
+    internal static Command? Running { get; private set; }
+
+    internal bool IsScriptRunner => GetType().GetCustomAttributes(typeof(CommandStyleAttribute), false)
+        .Cast<CommandStyleAttribute>().Any(style => style.Styles.HasFlag(Style.ScriptRunner));
+
+    internal Result Run(RhinoDoc doc, RunMode mode)
+    {
+        var outer = Running;
+        Running = this;
+        try
+        {
+            return RunCommand(doc, mode);
+        }
+        finally
+        {
+            Running = outer;
+        }
+    }
 
     internal static void Register(Command command)
     {

@@ -54,7 +54,8 @@ public static class RhinoApp
     /// Runs the registered command the script names. Leading "_", "!", "-" and spaces are dropped as
     /// the command line does ("!" cancels a running command, "_" and "-" pick the English name and
     /// the scripted form). True when the command ran (whatever its Result); false when no loaded
-    /// plug-in registered such a command or it threw (reported on the command line).
+    /// plug-in registered such a command, it threw, or the command running now lacks the
+    /// ScriptRunner style (the last two reported on the command line).
     /// </summary>
     public static bool RunScript(string script, bool echo)
     {
@@ -62,6 +63,13 @@ public static class RhinoApp
         var end = name.IndexOfAny(new[] { ' ', '\t', '\r', '\n' });
         if (end >= 0)
             name = name[..end];
+
+        // As in Rhino, a command without the ScriptRunner style cannot run a script.
+        if (Command.Running is { IsScriptRunner: false } running)
+        {
+            WriteLine($"Unable to run a script from {running.EnglishName}: it lacks the ScriptRunner style.");
+            return false;
+        }
 
         var command = Command.Find(name);
         if (command is null)

@@ -555,9 +555,10 @@ namespace MelneTo.UI.Panels
                 SelectMainPreviewFromTiles(tiles, preferredTileKey, "capture_style");
 
                 // The capture images are disposed only after ToBitmapSource has built the previews
-                // from them. SemanticLayer is not disposed in this list.
+                // from them.
                 captureSet.Main.Dispose();
                 captureSet.CaptureStyle.Dispose();
+                captureSet.SemanticLayer?.Dispose();
                 captureSet.Edge?.Dispose();
                 captureSet.Depth?.Dispose();
                 captureSet.Normal?.Dispose();

@@ -108,15 +108,18 @@ namespace MelneTo.UI.Windows
                 ? GetDefaultSymbol(code)
                 : CurrencySymbolTextBox.Text.Trim();
 
-            // Source and last sync are carried over from ResultSettings, so a rate fetched online
-            // and then edited by hand keeps the online source and timestamp.
+            // Source and last sync are carried over from ResultSettings only while the currency
+            // and the rate as shown are still theirs; a rate typed by hand or for another currency
+            // is saved as manual, with no sync time.
+            var isSyncedRate = string.Equals(code, ResultSettings.CurrencyCode, StringComparison.OrdinalIgnoreCase)
+                && rate.ToString("0.####", CultureInfo.InvariantCulture) == ResultSettings.UsdToCurrencyRate.ToString("0.####", CultureInfo.InvariantCulture);
             ResultSettings = new UsageDisplaySettings
             {
                 CurrencyCode = code,
                 CurrencySymbol = symbol,
                 UsdToCurrencyRate = rate,
-                RateSource = ResultSettings.RateSource,
-                LastRateSyncUtc = ResultSettings.LastRateSyncUtc,
+                RateSource = isSyncedRate ? ResultSettings.RateSource : "Manual",
+                LastRateSyncUtc = isSyncedRate ? ResultSettings.LastRateSyncUtc : default,
                 AutoRefreshRateOnOpen = AutoRefreshCheckBox.IsChecked == true
             }.Normalize();
 

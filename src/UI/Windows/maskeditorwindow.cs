@@ -362,6 +362,7 @@ namespace MelneTo.UI.Windows
         {
             _isPainting = false;
             OverlayImage.ReleaseMouseCapture();
+            RecomputeUsedColors();
             // Flushes immediately so the last dabs appear on release instead of waiting for the
             // next timer tick.
             FlushOverlayRefresh();
@@ -811,8 +812,8 @@ namespace MelneTo.UI.Windows
             }
 
             if (!changed) return;
-            // The colour is flagged as used only when drawing changed something. Erasing never
-            // clears the flag here.
+            // The colour is flagged as used only when drawing changed something. Erasing and
+            // overpainting clear flags when the stroke ends, where they are rebuilt from the mask.
             if (!eraseNow) _usedColors[_selectedColorIndex] = true;
             ScheduleOverlayRefresh(new Int32Rect(minX, minY, maxX - minX + 1, maxY - minY + 1), forceFull: false, updateStatus: true);
         }

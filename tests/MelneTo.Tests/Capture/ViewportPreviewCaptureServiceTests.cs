@@ -56,6 +56,7 @@ public sealed class ViewportPreviewCaptureServiceTests : IDisposable
         _viewport.DisplayMode = DisplayModeDescription.GetDisplayMode(DisplayModeDescription.RenderedId)!;
         var modesBefore = DisplayModeDescription.GetDisplayModes().Select(m => (m.Id, m.EnglishName)).ToList();
         var iniFilesBefore = Directory.Exists(TempIniFolder) ? Directory.GetFiles(TempIniFolder) : Array.Empty<string>();
+        using var userView = new ViewCapture { Width = Width, Height = Height }.CaptureToBitmap(_doc.Views.ActiveView!)!;
 
         var set = new ViewportPreviewCaptureService().CaptureActiveView(Width, Height, CaptureStyleSettings.CreateDefault());
 
@@ -66,6 +67,9 @@ public sealed class ViewportPreviewCaptureServiceTests : IDisposable
         }
         Assert.Equal(("zbuffer real", "oriolnormal", "semantica por capas", "orioledges viewport"),
             (set.DepthSubtitle, set.NormalSubtitle, set.SemanticLayerSubtitle, set.EdgeSubtitle));
+        // Main is the view as the user had it: the same objects and background.
+        Assert.Equal((Rgb(Wall(userView)), Rgb(Glass(userView)), Rgb(userView.GetPixel(2, 2))),
+            (Rgb(Wall(set.Main)), Rgb(Glass(set.Main)), Rgb(set.Main.GetPixel(2, 2))));
         Assert.Equal(DisplayModeDescription.RenderedId, _viewport.DisplayMode.Id);
         Assert.Equal(modesBefore, DisplayModeDescription.GetDisplayModes().Select(m => (m.Id, m.EnglishName)).ToList());
         Assert.Equal(iniFilesBefore, Directory.Exists(TempIniFolder) ? Directory.GetFiles(TempIniFolder) : Array.Empty<string>());

@@ -93,9 +93,10 @@ public sealed class CalsavexCloudApiClientTests
     }
 
     [Fact]
-    public async Task DownloadGalleryImage_ResolvesRelativeUrlAgainstHostOnly()
+    public async Task DownloadGalleryImage_ResolvesRelativeUrlAgainstHostOnly_AndSendsTheTokenToNoOtherHost()
     {
         using var server = new LocalCloudServer().Map("/files/g1.png", 200, "PNGDATA", "image/png");
+        using var otherHost = new LocalCloudServer().Map("/g1.png", 200, "CDN", "image/png");
 
         // No leading slash: off Windows Uri reads "/files/..." as an absolute file: URI.
         var bytes = await _client.DownloadGalleryImageAsync(Config(server.BaseUrl + "/api"), "files/g1.png", Token, default);
@@ -104,6 +105,9 @@ public sealed class CalsavexCloudApiClientTests
         var request = Assert.Single(server.Requests);
         Assert.Equal(("/files/g1.png", $"Bearer {Token}"), (request.Path, request.Authorization));
         await Assert.ThrowsAsync<HttpRequestException>(() => _client.DownloadGalleryImageAsync(Config(server.BaseUrl), server.BaseUrl + "/files/missing.png", Token, default));
+
+        Assert.Equal("CDN"u8.ToArray(), await _client.DownloadGalleryImageAsync(Config(server.BaseUrl), otherHost.BaseUrl + "/g1.png", Token, default));
+        Assert.Null(Assert.Single(otherHost.Requests).Authorization);
     }
 
     [Theory]

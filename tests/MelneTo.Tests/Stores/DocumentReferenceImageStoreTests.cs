@@ -63,9 +63,9 @@ public sealed class DocumentReferenceImageStoreTests : IDisposable
     }
 
     [Fact]
-    public void Slot_RejectsABadSlotAMissingFileAndNoDocument()
+    public void Slot_RejectsABadSlotAMissingFileAnUnreadableListAndNoDocument()
     {
-        StoreTestHost.NewDocument();
+        var doc = StoreTestHost.NewDocument();
         var folder = StoreTestHost.NewFolder();
         var png = StoreTestHost.WritePng(Path.Combine(folder, "ref.png"), 64, (Color.Gray, 64));
 
@@ -75,6 +75,12 @@ public sealed class DocumentReferenceImageStoreTests : IDisposable
         DocumentReferenceImageStore.SaveOrReplace(0, png, 64, 64);
         Assert.False(DocumentReferenceImageStore.TryExportToFile(6, Path.Combine(folder, "out.png")));
         Assert.False(DocumentReferenceImageStore.TryExportToFile(0, " "));
+
+        // A stored list it cannot read is left as it is, not saved over.
+        var unreadable = doc.Strings.GetValue("MelneTo", "I2I.ReferenceImages")![..^1];
+        doc.Strings.SetString("MelneTo", "I2I.ReferenceImages", unreadable);
+        Assert.ThrowsAny<JsonException>(() => DocumentReferenceImageStore.SaveOrReplace(1, png, 64, 64));
+        Assert.Equal(unreadable, doc.Strings.GetValue("MelneTo", "I2I.ReferenceImages"));
 
         RhinoDoc.ActiveDoc = null;
         Assert.Throws<InvalidOperationException>(() => DocumentReferenceImageStore.SaveOrReplace(0, png, 64, 64));

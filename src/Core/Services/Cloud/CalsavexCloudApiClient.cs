@@ -108,15 +108,17 @@ internal sealed class CalsavexCloudApiClient
     public async Task<byte[]> DownloadGalleryImageAsync(CalsavexCloudConfig config, string imageUrl, string accessToken, CancellationToken cancellationToken)
     {
         // A relative imageUrl is resolved against the scheme and host of ApiBaseUrl only, so any
-        // path in the base URL is dropped; an absolute imageUrl is used as given, with the bearer
-        // token attached to whatever host it names.
+        // path in the base URL is dropped; an absolute imageUrl is used as given.
         var imageUri = Uri.TryCreate(imageUrl, UriKind.Absolute, out var absolute)
             ? absolute
             : new Uri(new Uri(new Uri(config.ApiBaseUrl).GetLeftPart(UriPartial.Authority), UriKind.Absolute), imageUrl);
 
         using var request = new HttpRequestMessage(HttpMethod.Get, imageUri);
-        // Unlike GetAsync, the token here is neither trimmed nor skipped when blank.
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+        // The bearer token goes only to the API's own scheme, host and port, never to another
+        // host that an absolute imageUrl names. Unlike GetAsync, it is neither trimmed nor
+        // skipped when blank.
+        if (Uri.Compare(imageUri, new Uri(config.ApiBaseUrl), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0)
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         // Image bytes bypass EnsureSuccess, so a failure raises HttpRequestException with no
         // server message.
         using var response = await Http.SendAsync(request, cancellationToken).ConfigureAwait(false);
