@@ -1205,11 +1205,6 @@ public sealed class ViewportPreviewCaptureService
             _originalBackground = Rhino.ApplicationSettings.AppearanceSettings.ViewportBackgroundColor;
         }
 
-        public Bitmap CaptureCurrent(int width, int height)
-        {
-            return CaptureBitmapWithCurrentMode(_view, width, height);
-        }
-
         public void Redraw()
         {
             ForceViewportRedraw(_view);

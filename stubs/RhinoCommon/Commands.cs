@@ -16,7 +16,6 @@ public enum RunMode
 [Flags]
 public enum Style
 {
-    None = 0,
     ScriptRunner = 2
 }
 
@@ -44,8 +43,8 @@ public abstract class Command
     /// <summary>The command running now, if any; RhinoApp.RunScript asks it for the ScriptRunner style.</summary>
     internal static Command? Running { get; private set; }
 
-    internal bool IsScriptRunner => GetType().GetCustomAttributes(typeof(CommandStyleAttribute), false)
-        .Cast<CommandStyleAttribute>().Any(style => style.Styles.HasFlag(Style.ScriptRunner));
+    internal bool IsScriptRunner => Attribute.GetCustomAttribute(GetType(), typeof(CommandStyleAttribute)) is CommandStyleAttribute style
+        && style.Styles.HasFlag(Style.ScriptRunner);
 
     internal Result Run(RhinoDoc doc, RunMode mode)
     {
