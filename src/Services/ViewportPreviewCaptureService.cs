@@ -7,12 +7,6 @@ using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.UI;
-using RhinoViewportViewBase = Rhino.Display.RhinoView;
-using HiddenLineDrawing = Rhino.Geometry.HiddenLineDrawing;
-using HiddenLineDrawingParameters = Rhino.Geometry.HiddenLineDrawingParameters;
-using HiddenLineDrawingSegment = Rhino.Geometry.HiddenLineDrawingSegment;
-using ViewCapture = Rhino.Display.ViewCapture;
-using ZBufferCapture = Rhino.Display.ZBufferCapture;
 
 namespace MelneTo.Services;
 
@@ -287,7 +281,7 @@ public sealed class ViewportPreviewCaptureService
     /// Captures whatever mode the viewport currently shows, without grid or axes. The result is
     /// cropped to the exact target size when the capture size differs.
     /// </summary>
-    private static Bitmap CaptureBitmapWithCurrentMode(RhinoViewportViewBase view, int width, int height)
+    private static Bitmap CaptureBitmapWithCurrentMode(RhinoView view, int width, int height)
     {
         var capture = new ViewCapture
         {
@@ -317,7 +311,7 @@ public sealed class ViewportPreviewCaptureService
     /// Switches the mode, and optionally the global viewport background, for a single capture. Both
     /// are restored in finally, even when the capture throws.
     /// </summary>
-    private static Bitmap CaptureBitmapWithMode(RhinoViewportViewBase view, int width, int height, DisplayModeDescription mode, Color? viewportBackgroundOverride = null)
+    private static Bitmap CaptureBitmapWithMode(RhinoView view, int width, int height, DisplayModeDescription mode, Color? viewportBackgroundOverride = null)
     {
         var viewport = view.ActiveViewport;
         var previous = viewport.DisplayMode;
@@ -350,7 +344,7 @@ public sealed class ViewportPreviewCaptureService
     /// Redraw alone only queues the paint. RhinoApp.Wait lets it finish, so the next capture sees
     /// the new state.
     /// </summary>
-    private static void ForceViewportRedraw(RhinoViewportViewBase view)
+    private static void ForceViewportRedraw(RhinoView view)
     {
         view.Redraw();
         // This pumps pending messages, so other UI events can run in the middle of a capture.
@@ -361,7 +355,7 @@ public sealed class ViewportPreviewCaptureService
     /// Builds a styled copy of the base mode under the temporary prefix. The copy is deleted in
     /// finally, and the capture is taken with scene lighting off.
     /// </summary>
-    private static Bitmap? CaptureBitmapWithCaptureStyle(RhinoViewportViewBase view, int width, int height, Models.CaptureStyleSettings settings, string tileName)
+    private static Bitmap? CaptureBitmapWithCaptureStyle(RhinoView view, int width, int height, Models.CaptureStyleSettings settings, string tileName)
     {
         settings = (settings ?? Models.CaptureStyleSettings.CreateDefault()).Normalize();
         if (ShouldUseImportedMonochromeIni(settings))
@@ -410,7 +404,7 @@ public sealed class ViewportPreviewCaptureService
     /// Imports an embedded .ini preset as a display mode, captures with a copy of it, and then
     /// removes the copy, the import and the temporary file.
     /// </summary>
-    private static Bitmap? CaptureBitmapWithImportedDisplayMode(RhinoViewportViewBase view, int width, int height, string resourceName)
+    private static Bitmap? CaptureBitmapWithImportedDisplayMode(RhinoView view, int width, int height, string resourceName)
     {
         string? tempIniPath = null;
         var importedModeId = Guid.Empty;
@@ -681,7 +675,7 @@ public sealed class ViewportPreviewCaptureService
     /// Rasterises the visible hidden-line segments as white strokes on black at the target size.
     /// Any exception yields null.
     /// </summary>
-    private static Bitmap? BuildEdgeFromHiddenLine(RhinoDoc doc, RhinoViewportViewBase view, int width, int height)
+    private static Bitmap? BuildEdgeFromHiddenLine(RhinoDoc doc, RhinoView view, int width, int height)
     {
         try
         {

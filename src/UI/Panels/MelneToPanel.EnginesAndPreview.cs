@@ -50,7 +50,7 @@ namespace MelneTo.UI.Panels
 
             var lines = new List<string>
             {
-                $"{engine}",
+                engine,
                 $"Divisa: {displaySettings.CurrencyCode} | 1 USD = {displaySettings.UsdToCurrencyRate:0.####} {displaySettings.CurrencySymbol}",
                 $"Cambio: {displaySettings.RateSource} | {(displaySettings.LastRateSyncUtc == default ? "sin sync" : displaySettings.LastRateSyncUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"))}",
                 $"Fuente: {usage.Source}",
@@ -392,14 +392,14 @@ namespace MelneTo.UI.Panels
             {
                 if (fallbackTile == null
                     && string.Equals(tile.TileKey, fallbackTileKey, StringComparison.OrdinalIgnoreCase)
-                    && tile.Image is BitmapSource fallbackImage
+                    && tile.Image is BitmapSource
                     && !tile.IsPlaceholder)
                 {
                     fallbackTile = tile;
                 }
 
                 if (string.Equals(tile.TileKey, preferredTileKey, StringComparison.OrdinalIgnoreCase)
-                    && tile.Image is BitmapSource image
+                    && tile.Image is BitmapSource
                     && !tile.IsPlaceholder)
                 {
                     preferredTile = tile;
@@ -430,7 +430,7 @@ namespace MelneTo.UI.Panels
             decimal rate = settings.UsdToCurrencyRate <= 0m ? 1m : settings.UsdToCurrencyRate;
             try
             {
-                // Prevent decimal overflow on extremely large/small values.
+                // Prevent decimal overflow when a large positive amount times the rate exceeds decimal.MaxValue.
                 if (usdAmount > 0m && rate > (decimal.MaxValue / usdAmount))
                 {
                     return $"{settings.CurrencyCode} n/a";

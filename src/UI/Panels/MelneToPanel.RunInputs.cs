@@ -35,7 +35,7 @@ namespace MelneTo.UI.Panels
             // Mask mode needs both a GPT image 2 model and a loaded alpha mask; with any other
             // model the mask rules are left out even if a mask exists.
             var hasEditMask = isGptImage2 && _editMaskApiMask is not null;
-            var incluirUbicacion = _promptPresetSettings?.IncludeLocation ?? false;
+            var includeLocation = _promptPresetSettings?.IncludeLocation ?? false;
             // At least one technical image is always announced, so a pack reporting zero still
             // yields "Las primeras 1 imagenes" rather than zero.
             var technicalImageCount = Math.Max(1, pack.TechnicalImageCount);
@@ -57,7 +57,7 @@ namespace MelneTo.UI.Panels
                 // list further down prints the order actually sent.
                 sb.AppendLine("4. La Imagen 2 del pack tecnico es Edit Mask Guide: un mapa visual de colores que identifica subzonas dentro de la mascara.");
                 sb.AppendLine("5. Usa la Imagen 2 para asociar cada zona de color con su instruccion textual especifica. No la interpretes como color final de material.");
-                if (incluirUbicacion)
+                if (includeLocation)
                 {
                     sb.AppendLine("6. Los datos de ubicacion/Sun de Rhino son secundarios cuando hay mascara: usalos solo para atmosfera/luz de las zonas editadas, sin forzar cambios globales.");
                 }
@@ -186,10 +186,8 @@ namespace MelneTo.UI.Panels
             // leak GDI handles.
             _editMaskApiMask?.Dispose();
             _editMaskGuideImage?.Dispose();
-            // The editor result's bitmaps are copied into panel-owned ones and disposed at the end
-            // of this method, so the caller must not reuse ApiMask or GuideImage afterwards; the
-            // persist step must run before that disposal because it encodes the copies held in the
-            // fields.
+            // The editor result's bitmaps are copied into panel-owned ones and disposed below, so
+            // the caller must not reuse ApiMask or GuideImage afterwards.
             _editMaskApiMask = new Bitmap(result.ApiMask);
             _editMaskGuideImage = new Bitmap(result.GuideImage);
             _editMaskInstructions = result.Instructions ?? new List<MaskColorInstruction>();
@@ -255,8 +253,8 @@ namespace MelneTo.UI.Panels
                 _editMaskGuideImage = guideImage;
                 _editMaskInstructions = ConvertMaskInstructionsFromDocument(persisted.Instructions);
 
-                // Preview falls back first to composing the guide over the capture style tile,
-                // then to the raw guide image, when no stored preview decodes.
+                // When no stored preview decodes, the guide is composed over the capture style
+                // tile or, when there is no usable capture image, the raw guide image is used.
                 var previewBitmap = LoadBitmapSourceFromBytes(DecodeBase64(persisted.PreviewImageBase64));
                 if (previewBitmap is null)
                 {
@@ -555,8 +553,8 @@ namespace MelneTo.UI.Panels
 
         /// <summary>
         /// Export names carry a two-digit running index over exported tiles only, so skipped
-        /// placeholders leave no gaps; for example the third exported tile becomes
-        /// "03_depth_depth_map.png".
+        /// placeholders leave no gaps; for example a Depth tile exported second becomes
+        /// "02_depth_depth.png".
         /// </summary>
         private List<(string, BitmapSource)> BuildPackExportImages()
         {

@@ -38,12 +38,12 @@ public partial class MelneToPanel : UserControl
 
     /// <summary>
     /// Engine names are matched case-insensitively. Both engines currently offer the same two model
-    /// ids, so a model chosen under one engine stays valid after switching to the other.
+    /// ids; each engine still restores its own stored model preference when selected.
     /// </summary>
     private static readonly Dictionary<string, string[]> EngineModelOptions = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["Calsavex Cloud"] = new[] { "gpt-image-1.5", "gpt-image-2" },
-        ["OpenAI API"] = new[] { "gpt-image-1.5", "gpt-image-2" }
+        [EngineCalsavexCloud] = new[] { "gpt-image-1.5", "gpt-image-2" },
+        [EngineOpenAiPersonal] = new[] { "gpt-image-1.5", "gpt-image-2" }
     };
 
     private sealed class ProviderExecutionSettings

@@ -13,7 +13,6 @@ using MelneTo.Models;
 using MelneTo.Services;
 using MelneTo.UI.Windows;
 using Rhino;
-using RhinoDocument = Rhino.RhinoDoc;
 
 namespace MelneTo.UI.Panels
 {
@@ -46,8 +45,8 @@ namespace MelneTo.UI.Panels
         /// </summary>
         private void SetNamedTextBlockText(string name, string text)
         {
-            if (FindName(name) is TextBlock texto)
-                texto.Text = text;
+            if (FindName(name) is TextBlock textBlock)
+                textBlock.Text = text;
         }
 
         /// <summary>
@@ -131,8 +130,8 @@ namespace MelneTo.UI.Panels
                     SavePackButton.IsEnabled = false;
                     UpdateComparePreview();
                     UpdateMainPreviewFrameHeight();
-                    // The persisted mask is reloaded after the tiles are reset so the availability
-                    // check below sees the stored mask state when it builds a new edit_mask tile.
+                    // The persisted mask is reloaded after SetTiles so its restored edit_mask preview
+                    // replaces the placeholder tile instead of being overwritten by it.
                     LoadPersistedEditMaskState();
                     UpdateEditMaskAvailability();
                     SetStageStatus(UiText.T("status.captureNone"));
@@ -150,8 +149,7 @@ namespace MelneTo.UI.Panels
             _refreshingGallery = true;
             try
             {
-                // The named gallery elements are null-checked because this can run before or
-                // outside their template being loaded.
+                // The named gallery elements are null-checked defensively.
                 if (GalleryStatusTextBlock != null)
                     GalleryStatusTextBlock.Text = UiText.T("gallery.loading");
 
@@ -330,7 +328,7 @@ namespace MelneTo.UI.Panels
             // the delegate returns false and nothing is applied.
             await InvokeOnRhinoUiThreadAsync(() =>
             {
-                var view = RhinoDocument.ActiveDoc?.Views.ActiveView;
+                var view = RhinoDoc.ActiveDoc?.Views.ActiveView;
                 if (view == null)
                     return false;
                 item.ViewportSnapshot.ApplyTo(view.ActiveViewport);
@@ -409,7 +407,7 @@ namespace MelneTo.UI.Panels
 
             // Ensures slots 0 to 5 each have a tile; entries with a slot index outside that range
             // are kept as they are and not replaced.
-            for (int slot = 0; slot < 6; slot++)
+            for (int slot = 0; slot < DocumentReferenceImageStore.SlotCount; slot++)
             {
                 bool exists = false;
                 foreach (var tile in tiles)

@@ -22,19 +22,10 @@ namespace MelneTo.UI.Panels
         private void RefreshRhinoContextAvailability(bool updateStatus = true)
         {
             var sunEnabled = IsRhinoSunContextAvailable();
-            var blockedTooltip = sunEnabled
-                ? "Incluye ubicación, fecha, hora y datos de Sun de Rhino"
-                : "Activa Sun en Rhino para habilitar ubicación, fecha, hora y datos solares";
-            var blockedHint = sunEnabled
-                ? string.Empty
-                : "Bloqueado: activa Sun en Rhino para usar ubicación, fecha y hora.";
-
-            // These localized strings replace the fixed texts assigned just above, so the earlier
-            // assignments only fix the variables' types.
-            blockedTooltip = sunEnabled
+            var locationTooltip = sunEnabled
                 ? UiText.T("prompt.useRhinoDataTooltip")
                 : UiText.T("prompt.rhinoSunHint");
-            blockedHint = sunEnabled
+            var blockedHint = sunEnabled
                 ? string.Empty
                 : UiText.T("status.rhinoDataBlocked");
 
@@ -56,8 +47,8 @@ namespace MelneTo.UI.Panels
             {
                 IncludeLocationCheckBox.IsEnabled = sunEnabled;
                 IncludeLocationCheckBoxCompact.IsEnabled = sunEnabled;
-                IncludeLocationCheckBox.ToolTip = blockedTooltip;
-                IncludeLocationCheckBoxCompact.ToolTip = blockedTooltip;
+                IncludeLocationCheckBox.ToolTip = locationTooltip;
+                IncludeLocationCheckBoxCompact.ToolTip = locationTooltip;
                 RhinoContextHintTextBlock.Text = blockedHint;
                 RhinoContextHintTextBlock.Visibility = sunEnabled ? Visibility.Collapsed : Visibility.Visible;
 
@@ -260,10 +251,10 @@ namespace MelneTo.UI.Panels
                 yield break;
             }
 
-            var count = System.Windows.Media.VisualTreeHelper.GetChildrenCount(root);
+            var count = VisualTreeHelper.GetChildrenCount(root);
             for (var i = 0; i < count; i++)
             {
-                var child = System.Windows.Media.VisualTreeHelper.GetChild(root, i);
+                var child = VisualTreeHelper.GetChild(root, i);
                 if (child is T typed)
                 {
                     yield return typed;
@@ -380,7 +371,7 @@ namespace MelneTo.UI.Panels
             var typeface = new Typeface(textBox.FontFamily, textBox.FontStyle, textBox.FontWeight, textBox.FontStretch);
             // Passing the monitor's PixelsPerDip keeps the measurement matching what is rendered
             // on scaled displays.
-            var dpi = VisualTreeHelper.GetDpi(textBox).PixelsPerDip;
+            var pixelsPerDip = VisualTreeHelper.GetDpi(textBox).PixelsPerDip;
 
             var formatted = new FormattedText(
                 content,
@@ -389,7 +380,7 @@ namespace MelneTo.UI.Panels
                 typeface,
                 textBox.FontSize,
                 System.Windows.Media.Brushes.White,
-                dpi)
+                pixelsPerDip)
             {
                 MaxTextWidth = wrapWidth,
                 Trimming = System.Windows.TextTrimming.None
@@ -555,8 +546,7 @@ namespace MelneTo.UI.Panels
                 BalanceSavedRendersTextBlock.Text = localRenders.ToString("N0", CultureInfo.CurrentCulture);
             }
 
-            // Each text block is null-checked because this can run before the named controls
-            // exist.
+            // Each text block is null-checked defensively.
             if (CalsavexCloudSettingsService.GetSession() == null)
             {
                 if (BalanceAvailableCreditsTextBlock != null) BalanceAvailableCreditsTextBlock.Text = "0";
@@ -592,7 +582,7 @@ namespace MelneTo.UI.Panels
         /// label with its counts is used. Otherwise the monthly limit is matched to a known pack
         /// name, and any other limit shows its number.
         /// </summary>
-        private static string BuildPackLabel(Core.Services.Cloud.CalsavexCloudCreditSummary summary)
+        private static string BuildPackLabel(CalsavexCloudCreditSummary summary)
         {
             if (ResolvePackRemaining(summary) <= 0 && ResolvePackTotal(summary) > 0)
             {
@@ -621,7 +611,7 @@ namespace MelneTo.UI.Panels
             };
         }
 
-        private static string BuildCloudCreditsTooltip(Core.Services.Cloud.CalsavexCloudCreditSummary summary)
+        private static string BuildCloudCreditsTooltip(CalsavexCloudCreditSummary summary)
         {
             var lastRecharge = summary.LastRechargeDate == default
                 ? "sin dato"
@@ -648,7 +638,7 @@ namespace MelneTo.UI.Panels
         /// After that the total minus consumed is used, floored at 0; for example, 2000 - 500 =
         /// 1500. The last fallback is CurrentCredits. A PackRemaining of 0 is treated as missing.
         /// </summary>
-        private static int ResolvePackRemaining(Core.Services.Cloud.CalsavexCloudCreditSummary summary)
+        private static int ResolvePackRemaining(CalsavexCloudCreditSummary summary)
         {
             if (summary.CurrentCredits < 0)
             {
@@ -673,7 +663,7 @@ namespace MelneTo.UI.Panels
         /// CurrentCredits so the total never shows below the balance. The last fallback is the
         /// monthly limit, floored at 0.
         /// </summary>
-        private static int ResolvePackTotal(Core.Services.Cloud.CalsavexCloudCreditSummary summary)
+        private static int ResolvePackTotal(CalsavexCloudCreditSummary summary)
         {
             if (summary.PackCredits.HasValue && summary.PackCredits.Value > 0)
             {
@@ -692,7 +682,7 @@ namespace MelneTo.UI.Panels
         /// Zero or missing values fall through. Consumed is derived only when both the total and
         /// the remaining count are positive; for example, 2000 - 1500 = 500. Otherwise it is 0.
         /// </summary>
-        private static int ResolvePackConsumed(Core.Services.Cloud.CalsavexCloudCreditSummary summary)
+        private static int ResolvePackConsumed(CalsavexCloudCreditSummary summary)
         {
             if (summary.PackConsumed.HasValue && summary.PackConsumed.Value > 0)
             {
