@@ -79,8 +79,8 @@ namespace MelneTo.Services
         }
 
         /// <summary>
-        /// Maps dark-theme hex colours to light replacements. Keys must be uppercase "#RRGGBB"
-        /// without alpha to match the key ApplyBrush builds; lookup ignores case anyway.
+        /// Maps dark-theme hex colours to light replacements. Keys are "#RRGGBB" without alpha, the
+        /// form of the key ApplyBrush builds; lookup ignores case.
         /// </summary>
         private static readonly Dictionary<string, string> LightPalette = new(StringComparer.OrdinalIgnoreCase)
         {

@@ -47,7 +47,7 @@ namespace MelneTo.Services
         {
             // Only geometry that yields render meshes can carry the per-vertex colours this mode
             // paints.
-            return obj is BrepObject || obj is MeshObject || obj is ExtrusionObject || (obj as SubDObject) != null;
+            return obj is BrepObject || obj is MeshObject || obj is ExtrusionObject || obj is SubDObject;
         }
 
         public override bool ShowIsoCurves => false;
@@ -56,12 +56,12 @@ namespace MelneTo.Services
         {
             // Vertex colours with a white object colour and no materials, light colour or
             // transparency keep the layer colour unaltered by the rest of the display.
-            attrs.SetFill(System.Drawing.Color.Black);
+            attrs.SetFill(Color.Black);
             attrs.ShadingEnabled = true;
             attrs.ShadeVertexColors = true;
             attrs.UseLightColor = false;
             attrs.ShowSurfaceEdges = true;
-            attrs.SurfaceEdgeColor = System.Drawing.Color.FromArgb(190, 190, 190);
+            attrs.SurfaceEdgeColor = Color.FromArgb(190, 190, 190);
             attrs.SurfaceEdgeThickness = 1;
             attrs.ShowCurves = false;
             attrs.ShowIsoCurves = false;
@@ -80,8 +80,8 @@ namespace MelneTo.Services
             attrs.UseCustomObjectMaterial = false;
             attrs.UseCustomObjectColor = false;
             attrs.UseSingleCurveColor = false;
-            attrs.AmbientLightingColor = System.Drawing.Color.White;
-            attrs.ObjectColor = System.Drawing.Color.White;
+            attrs.AmbientLightingColor = Color.White;
+            attrs.ObjectColor = Color.White;
         }
 
         protected override void UpdateVertexColors(RhinoObject obj, Rhino.Geometry.Mesh[] meshes)
@@ -124,7 +124,7 @@ namespace MelneTo.Services
         /// "Walls::Interior" also matches. The first matching group wins, so a path containing both
         /// "wall" and "glass" is coloured as a wall.
         /// </summary>
-        private static System.Drawing.Color ResolveSemanticColor(RhinoObject obj)
+        private static Color ResolveSemanticColor(RhinoObject obj)
         {
             string path = string.Empty;
 
@@ -137,22 +137,22 @@ namespace MelneTo.Services
 
             var normalized = (path ?? string.Empty).ToLowerInvariant();
             if (normalized.Contains("muro") || normalized.Contains("wall"))
-                return System.Drawing.Color.FromArgb(122, 146, 126);
+                return Color.FromArgb(122, 146, 126);
             if (normalized.Contains("losa") || normalized.Contains("slab") || normalized.Contains("floor"))
-                return System.Drawing.Color.FromArgb(114, 126, 150);
+                return Color.FromArgb(114, 126, 150);
             if (normalized.Contains("estructura") || normalized.Contains("struct") || normalized.Contains("beam") || normalized.Contains("column"))
-                return System.Drawing.Color.FromArgb(148, 136, 112);
+                return Color.FromArgb(148, 136, 112);
             if (normalized.Contains("vidrio") || normalized.Contains("glass"))
-                return System.Drawing.Color.FromArgb(110, 138, 144);
+                return Color.FromArgb(110, 138, 144);
             // "carp" is a substring test and also matches any longer word containing it.
             if (normalized.Contains("carp") || normalized.Contains("door") || normalized.Contains("window") || normalized.Contains("frame"))
-                return System.Drawing.Color.FromArgb(132, 122, 150);
+                return Color.FromArgb(132, 122, 150);
             if (normalized.Contains("cubierta") || normalized.Contains("roof"))
-                return System.Drawing.Color.FromArgb(126, 118, 138);
+                return Color.FromArgb(126, 118, 138);
             if (normalized.Contains("terreno") || normalized.Contains("site") || normalized.Contains("ground"))
-                return System.Drawing.Color.FromArgb(128, 118, 104);
+                return Color.FromArgb(128, 118, 104);
 
-            return System.Drawing.Color.FromArgb(136, 136, 136);
+            return Color.FromArgb(136, 136, 136);
         }
     }
 }

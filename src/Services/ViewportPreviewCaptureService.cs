@@ -102,12 +102,10 @@ public sealed class ViewportPreviewCaptureService
         // Edge is then left null and the subtitle marks it unavailable.
         var refinedEdge = captureOverlay.ExecuteWithoutOverlay(() =>
             captureSession.CaptureImportedDisplayMode(width, height, CalsavexEdgesPresetResourceName));
-        var edge = refinedEdge;
         var edgeSubtitle = "orioledges viewport";
         var edgeDiagnostic = refinedEdge is null ? "orioledges no disponible" : "orioledges ok";
         if (refinedEdge is null)
         {
-            edge = null;
             edgeSubtitle = "no disponible";
         }
         refinedEdgeWatch.Stop();
@@ -130,7 +128,6 @@ public sealed class ViewportPreviewCaptureService
             if (normalFromRhino is null)
             {
                 normalSubtitle = "no disponible";
-                normalDiagnostic = normalAnalysisDiagnostic;
             }
         }
         catch
@@ -155,7 +152,7 @@ public sealed class ViewportPreviewCaptureService
             SemanticLayer = semanticLayers,
             SemanticLayerSubtitle = semanticLayers is null ? "no disponible" : "semantica por capas",
             SemanticLayerDiagnostic = semanticLayers is null ? semanticDiagnostic : "semantic color ok",
-            Edge = edge,
+            Edge = refinedEdge,
             EdgeSubtitle = edgeSubtitle,
             EdgeDiagnostic = edgeDiagnostic,
             Depth = depthReal,
@@ -199,7 +196,7 @@ public sealed class ViewportPreviewCaptureService
     /// Turns on the layer-colour analysis mode on every supported visible object, captures one flat
     /// frame, then turns it off again. Returns null when no object accepts the mode.
     /// </summary>
-    private static Bitmap? BuildSemanticLayerColor(RhinoDoc doc, CaptureViewportSession session, int width, int height, DisplayModeDescription shadedMode, out string diagnostic)
+    private static Bitmap? BuildSemanticLayerColor(RhinoDoc doc, CaptureViewportSession session, int width, int height, DisplayModeDescription baseMode, out string diagnostic)
     {
         diagnostic = "semantic color ok";
 
@@ -244,7 +241,7 @@ public sealed class ViewportPreviewCaptureService
                 return null;
             }
 
-            var bitmap = session.CaptureSemanticFlat(width, height, shadedMode);
+            var bitmap = session.CaptureSemanticFlat(width, height, baseMode);
             if (bitmap is null)
                 diagnostic = "capture null";
 
@@ -486,11 +483,11 @@ public sealed class ViewportPreviewCaptureService
     /// </summary>
     private static Bitmap? BuildDepthReal(RhinoViewport viewport, int targetW, int targetH, DisplayModeDescription mode)
     {
-        using var zbap = new ZBufferCapture(viewport);
+        using var zbufferCapture = new ZBufferCapture(viewport);
         if (mode is not null)
-            zbap.SetDisplayMode(mode.Id);
+            zbufferCapture.SetDisplayMode(mode.Id);
 
-        using var gray = zbap.GrayscaleDib();
+        using var gray = zbufferCapture.GrayscaleDib();
         if (gray is null)
             return null;
 
@@ -551,25 +548,25 @@ public sealed class ViewportPreviewCaptureService
         {
             for (int x = 1; x < w - 1; x++)
             {
-                float l = depthGray.GetPixel(x - 1, y).R / 255f;
-                float rP = depthGray.GetPixel(x + 1, y).R / 255f;
-                float t = depthGray.GetPixel(x, y - 1).R / 255f;
-                float bP = depthGray.GetPixel(x, y + 1).R / 255f;
+                float left = depthGray.GetPixel(x - 1, y).R / 255f;
+                float right = depthGray.GetPixel(x + 1, y).R / 255f;
+                float top = depthGray.GetPixel(x, y - 1).R / 255f;
+                float bottom = depthGray.GetPixel(x, y + 1).R / 255f;
 
-                float dx = (rP - l);
-                float dy = (bP - t);
+                float dx = right - left;
+                float dy = bottom - top;
 
                 float nx = -dx;
                 float ny = -dy;
                 float nz = 1.0f;
 
-                float invLen = (float)Math.Sqrt(nx * nx + ny * ny + nz * nz);
+                float length = (float)Math.Sqrt(nx * nx + ny * ny + nz * nz);
                 // The length is always at least 1 because nz is 1, so this guard never triggers in
                 // practice.
-                if (invLen < 1e-6f) invLen = 1.0f;
-                nx /= invLen;
-                ny /= invLen;
-                nz /= invLen;
+                if (length < 1e-6f) length = 1.0f;
+                nx /= length;
+                ny /= length;
+                nz /= length;
 
                 int r = (int)Math.Round((nx * 0.5f + 0.5f) * 255);
                 int g = (int)Math.Round((ny * 0.5f + 0.5f) * 255);
@@ -926,10 +923,9 @@ public sealed class ViewportPreviewCaptureService
             attrs.SetFill(background);
         }
         attrs.ShadingEnabled = true;
-        var enableRhinoLighting = useSceneLighting;
         // Scene lighting also drives shadows below. With it off, shadow intensity and blur are
         // forced to 0.
-        attrs.LightingScheme = enableRhinoLighting ? DisplayPipelineAttributes.LightingSchema.SceneLighting : DisplayPipelineAttributes.LightingSchema.AmbientLighting;
+        attrs.LightingScheme = useSceneLighting ? DisplayPipelineAttributes.LightingSchema.SceneLighting : DisplayPipelineAttributes.LightingSchema.AmbientLighting;
         attrs.UseAssignedObjectMaterial = false;
         attrs.UseCustomObjectMaterial = usingMonochromeStyle;
         attrs.UseCustomObjectColor = !usingMonochromeStyle;
@@ -967,13 +963,13 @@ public sealed class ViewportPreviewCaptureService
         attrs.CurveColor = usingMonochromeStyle && string.Equals(settings.CurveColorPreset, "Black", StringComparison.OrdinalIgnoreCase) ? (useNativeMonochromeGeometryPreset ? edgeColor : resolvedMonoEdgeColor) : curveColor;
         attrs.CurveThickness = settings.CurveThickness;
 
-        attrs.ShadowsOn = enableRhinoLighting;
-        attrs.CastShadows = enableRhinoLighting;
+        attrs.ShadowsOn = useSceneLighting;
+        attrs.CastShadows = useSceneLighting;
         attrs.ShadowColor = useNativeMonochromeGeometryPreset ? Color.FromArgb(96, 96, 96) : (usingMonochromeStyle ? Color.FromArgb(104, 104, 104) : Color.FromArgb(110, 110, 110));
-        attrs.ShadowIntensity = enableRhinoLighting ? (usingMonochromeStyle ? 82 : 55) : 0;
-        attrs.ShadowEdgeBlur = enableRhinoLighting ? (usingMonochromeStyle ? 3.5 : 3.0) : 0.0;
-        attrs.ShadowSoftEdgeQuality = enableRhinoLighting ? (usingMonochromeStyle ? 5 : attrs.ShadowSoftEdgeQuality) : attrs.ShadowSoftEdgeQuality;
-        attrs.SkylightShadowQuality = enableRhinoLighting ? (usingMonochromeStyle ? 6 : 3) : 2;
+        attrs.ShadowIntensity = useSceneLighting ? (usingMonochromeStyle ? 82 : 55) : 0;
+        attrs.ShadowEdgeBlur = useSceneLighting ? (usingMonochromeStyle ? 3.5 : 3.0) : 0.0;
+        attrs.ShadowSoftEdgeQuality = useSceneLighting ? (usingMonochromeStyle ? 5 : attrs.ShadowSoftEdgeQuality) : attrs.ShadowSoftEdgeQuality;
+        attrs.SkylightShadowQuality = useSceneLighting ? (usingMonochromeStyle ? 6 : 3) : 2;
 
         attrs.CustomGroundPlaneOn = true;
         // These names are set through reflection. A property the attributes type does not expose
