@@ -40,9 +40,8 @@ public static class ApiUsageStore
             }
 
             var rawJson = File.ReadAllText(path);
-            // Both providers share one file shape, so the Gemini cache is read through the same
-            // type as the OpenAI one.
-            var raw = JsonSerializer.Deserialize<OpenAiUsageCacheFile>(rawJson);
+            // Both providers share one file shape, so both caches are read through this one type.
+            var raw = JsonSerializer.Deserialize<UsageCacheFile>(rawJson);
             if (raw == null)
             {
                 return null;
@@ -81,7 +80,7 @@ public static class ApiUsageStore
 
             // A null snapshot is written as default values instead of skipping the write.
             var normalized = (snapshot ?? new ApiUsageSnapshot()).Normalize();
-            var payload = new OpenAiUsageCacheFile
+            var payload = new UsageCacheFile
             {
                 BudgetUsd = normalized.BudgetUsd,
                 SpentUsd = normalized.SpentUsd,
@@ -108,7 +107,7 @@ public static class ApiUsageStore
         }
     }
 
-    private static decimal ResolvePluginSpent(OpenAiUsageCacheFile raw)
+    private static decimal ResolvePluginSpent(UsageCacheFile raw)
     {
         // Plugin cache should reflect plugin-side usage, not org-wide billing.
         return raw.SpentUsd;
@@ -118,7 +117,7 @@ public static class ApiUsageStore
     /// Older caches may lack the organization figure; when the source is "admin_costs" the spent
     /// value already is the organization-wide cost, so it is reused. Any other source gives zero.
     /// </summary>
-    private static decimal ResolveOrganizationSpent(OpenAiUsageCacheFile raw)
+    private static decimal ResolveOrganizationSpent(UsageCacheFile raw)
     {
         if (raw.OrganizationSpentUsd > 0m)
         {
@@ -133,7 +132,7 @@ public static class ApiUsageStore
         return 0m;
     }
 
-    private sealed class OpenAiUsageCacheFile
+    private sealed class UsageCacheFile
     {
         [JsonPropertyName("spent_usd")]
         public decimal SpentUsd { get; set; }

@@ -73,7 +73,7 @@ public static class DocumentGeneratedImageStore
         // and the newest come first. A non-positive maxEntries falls back to 48.
         return Directory.EnumerateFiles(folder, "*.png", SearchOption.TopDirectoryOnly)
             .Select(LoadGalleryEntry)
-            .Where(entry => entry != null)!
+            .Where(entry => entry != null)
             .Select(entry => entry!)
             .OrderByDescending(entry => entry.CreatedUtc)
             .Take(maxEntries > 0 ? maxEntries : DefaultMaxEntries)

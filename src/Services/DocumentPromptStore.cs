@@ -427,9 +427,9 @@ public static class DocumentPromptStore
             // non-null and enabled.
             var dateTime = sun!.GetDateTime(DateTimeKind.Local);
             var dst = sun.DaylightSavingOn ? "daylight saving activo" : "daylight saving inactivo";
+            var skylightOn = IsRhinoSunSkylightOn(sun);
             // Format "+0.##" prints a zone of 5.5 as "+5.5" and -3 as "-3", while zero prints as
             // "0" with no sign.
-            var skylightOn = IsRhinoSunSkylightOn(sun);
             parts.Add(
                 "Usa la configuracion del sistema Sun de Rhino como fuente principal para la iluminacion y la interpretacion temporal de la escena. " +
                 $"Fecha y hora solar del documento: {dateTime:yyyy-MM-dd HH:mm:ss}. " +

@@ -82,8 +82,8 @@ public static class ImageAttributionMetadata
         }
 
         using var buffer = new MemoryStream(png.Length + 256);
-        buffer.Write(png, 0, 8);
-        var offset = 8;
+        buffer.Write(png, 0, signature.Length);
+        var offset = signature.Length;
         var inserted = false;
 
         // Each chunk is 4 bytes of length, 4 of type, the data and 4 of CRC, hence length + 12.

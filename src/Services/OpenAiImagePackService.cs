@@ -263,7 +263,7 @@ public sealed class OpenAiImagePackService
         req.Content = form;
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
         if (!string.IsNullOrWhiteSpace(idempotencyKey))
-            req.Headers.TryAddWithoutValidation("Idempotency-Key", idempotencyKey!.Trim());
+            req.Headers.TryAddWithoutValidation("Idempotency-Key", idempotencyKey.Trim());
         if (streamResponse)
             req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("text/event-stream"));
         using var resp = await Http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead);
@@ -327,16 +327,16 @@ public sealed class OpenAiImagePackService
             {
                 // Decoded only for a receiver, which takes the bitmap; with none it would be left
                 // undisposed.
-                var partialBytes = progress is null ? null : TryDecodeImage(root);
-                if (partialBytes != null)
+                var partialImage = progress is null ? null : TryDecodeImage(root);
+                if (partialImage != null)
                 {
                     int? index = root.TryGetProperty("partial_image_index", out var idxEl) && idxEl.TryGetInt32(out var idxVal)
                         ? idxVal
-                        : (int?)null;
+                        : null;
                     progress?.Report(new RunProgress
                     {
                         Stage = $"partial_{index?.ToString() ?? "?"}",
-                        PartialImage = partialBytes,
+                        PartialImage = partialImage,
                         PartialIndex = index,
                         IsCompleted = false
                     });
@@ -563,15 +563,15 @@ public sealed class OpenAiImagePackService
         {
             var stride = data.Stride;
             var bytes = stride * bitmap.Height;
-            var rgba = new byte[bytes];
-            Marshal.Copy(data.Scan0, rgba, 0, bytes);
+            var pixels = new byte[bytes];
+            Marshal.Copy(data.Scan0, pixels, 0, bytes);
 
             for (var y = 0; y < bitmap.Height; y++)
             {
                 var row = y * stride;
                 for (var x = 0; x < bitmap.Width; x++)
                 {
-                    var a = rgba[row + (x * 4) + 3];
+                    var a = pixels[row + (x * 4) + 3];
                     if (a < 255)
                         return true;
                 }
@@ -765,7 +765,7 @@ public sealed class OpenAiImagePackService
             var url =
                 $"https://api.openai.com/v1/organization/costs?start_time={startTime}&end_time={endTime}&bucket_width=1d&limit=180";
             if (!string.IsNullOrWhiteSpace(nextPage))
-                url += $"&page={Uri.EscapeDataString(nextPage!)}";
+                url += $"&page={Uri.EscapeDataString(nextPage)}";
 
             using var req = new HttpRequestMessage(HttpMethod.Get, url);
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", adminKey);

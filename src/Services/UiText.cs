@@ -283,8 +283,9 @@ public static class UiText
 
         try
         {
-            // On .NET 7, code page 1252 is only available when a code-pages encoding provider has
-            // been registered. Without one, GetEncoding throws and the text is returned as it was.
+            // On .NET Core and later, code page 1252 is only available when a code-pages encoding
+            // provider has been registered. Without one, GetEncoding throws and the text is
+            // returned as it was.
             return Encoding.UTF8.GetString(Encoding.GetEncoding(1252).GetBytes(value));
         }
         catch

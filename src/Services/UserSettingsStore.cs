@@ -344,7 +344,6 @@ public static class UserSettingsStore
         var openAiPersonal = rows.Find(row =>
             string.Equals(row.Service, LegacyEngineOpenAi, System.StringComparison.OrdinalIgnoreCase) ||
             string.Equals(row.Service, EngineOpenAiPersonal, System.StringComparison.OrdinalIgnoreCase) ||
-            string.Equals(row.Service, LegacyEngineOpenAi, System.StringComparison.OrdinalIgnoreCase) ||
             string.Equals(row.Service, LegacyEngineOpenAiPersonal, System.StringComparison.OrdinalIgnoreCase));
 
         return new List<ApiCredentialRow>
