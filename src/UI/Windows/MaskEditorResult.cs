@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using System.Windows;
-using Microsoft.Win32;
-using MelneTo.Services;
 using Drawing = System.Drawing;
 using Media = System.Windows.Media;
 

@@ -85,7 +85,6 @@ namespace MelneTo.UI.Windows
         private bool _updatingModeUi;
         private double _zoom = 1.0;
         private readonly bool[] _usedColors = new bool[4];
-        private bool _isEraseMode;
         private ToolMode _toolMode = ToolMode.Draw;
         private bool _wandSubtractMode;
         private int _selectedColorIndex;
@@ -190,10 +189,10 @@ namespace MelneTo.UI.Windows
 
                 if (guideImage != null)
                 {
-                    using (var template = EnsureBitmapSize(guideImage, _width, _height))
+                    using (var sizedGuide = EnsureBitmapSize(guideImage, _width, _height))
                     {
-                        BitmapData data = template.LockBits(
-                            new Rectangle(0, 0, template.Width, template.Height),
+                        BitmapData data = sizedGuide.LockBits(
+                            new Rectangle(0, 0, sizedGuide.Width, sizedGuide.Height),
                             ImageLockMode.ReadOnly,
                             PixelFormat.Format32bppArgb);
                         try
@@ -201,8 +200,8 @@ namespace MelneTo.UI.Windows
                             int stride = data.Stride;
                             // Rows are copied with the bitmap's own stride. Format32bppArgb stores
                             // bytes as B, G, R, A, which matches the reads below.
-                            byte[] rgba = new byte[stride * template.Height];
-                            Marshal.Copy(data.Scan0, rgba, 0, rgba.Length);
+                            byte[] bgra = new byte[stride * sizedGuide.Height];
+                            Marshal.Copy(data.Scan0, bgra, 0, bgra.Length);
 
                             for (int y = 0; y < _height; y++)
                             {
@@ -211,10 +210,10 @@ namespace MelneTo.UI.Windows
                                 for (int x = 0; x < _width; x++)
                                 {
                                     int src = row + x * 4;
-                                    byte b = rgba[src];
-                                    byte g = rgba[src + 1];
-                                    byte r = rgba[src + 2];
-                                    byte a = rgba[src + 3];
+                                    byte b = bgra[src];
+                                    byte g = bgra[src + 1];
+                                    byte r = bgra[src + 2];
+                                    byte a = bgra[src + 3];
 
                                     // Transparent pixels and near-black ones (all channels below
                                     // 10) are treated as unpainted. EnsureBitmapSize fills its
@@ -222,8 +221,8 @@ namespace MelneTo.UI.Windows
                                     if (a == 0) continue;
                                     if (r < 10 && g < 10 && b < 10) continue;
 
-                                    int idx = GetNearestColorIndex(r, g, b);
-                                    var color = GetColorForIndex(idx);
+                                    int colorIndex = GetNearestColorIndex(r, g, b);
+                                    var color = GetColorForIndex(colorIndex);
                                     int pixelIndex = pixelBase + x;
                                     int dst = pixelIndex * 4;
                                     _overlayPixels[dst] = color.B;
@@ -231,13 +230,13 @@ namespace MelneTo.UI.Windows
                                     _overlayPixels[dst + 2] = color.R;
                                     _overlayPixels[dst + 3] = 255;
                                     _maskPaint[pixelIndex] = 255;
-                                    _usedColors[idx] = true;
+                                    _usedColors[colorIndex] = true;
                                 }
                             }
                         }
                         finally
                         {
-                            template.UnlockBits(data);
+                            sizedGuide.UnlockBits(data);
                         }
                     }
                 }
@@ -249,14 +248,14 @@ namespace MelneTo.UI.Windows
                     {
                         string prompt = (ins?.Prompt ?? string.Empty).Trim();
                         if (string.IsNullOrWhiteSpace(prompt)) continue;
-                        // Matching uses ColorHex if present, otherwise ColorName, by substring of
+                        // Matching uses ColorHex unless it is null, then ColorName, by substring of
                         // the palette hex or Spanish colour name. If a colour appears more than
                         // once, the last non-empty prompt wins.
-                        var hex = (ins?.ColorHex ?? ins?.ColorName ?? string.Empty).Trim().ToLowerInvariant();
-                        if (hex.Contains("e14c4c") || hex.Contains("rojo")) redPrompt = prompt;
-                        else if (hex.Contains("4ec77d") || hex.Contains("verde")) greenPrompt = prompt;
-                        else if (hex.Contains("4d86ff") || hex.Contains("azul")) bluePrompt = prompt;
-                        else if (hex.Contains("d6a93e") || hex.Contains("amarillo")) yellowPrompt = prompt;
+                        var colorKey = (ins?.ColorHex ?? ins?.ColorName ?? string.Empty).Trim().ToLowerInvariant();
+                        if (colorKey.Contains("e14c4c") || colorKey.Contains("rojo")) redPrompt = prompt;
+                        else if (colorKey.Contains("4ec77d") || colorKey.Contains("verde")) greenPrompt = prompt;
+                        else if (colorKey.Contains("4d86ff") || colorKey.Contains("azul")) bluePrompt = prompt;
+                        else if (colorKey.Contains("d6a93e") || colorKey.Contains("amarillo")) yellowPrompt = prompt;
                     }
                     if (RedPromptTextBox != null) RedPromptTextBox.Text = redPrompt;
                     if (GreenPromptTextBox != null) GreenPromptTextBox.Text = greenPrompt;
@@ -425,7 +424,7 @@ namespace MelneTo.UI.Windows
                 SetBrushSize(BrushSizeSlider.Value - 2);
                 e.Handled = true;
             }
-            else if (e.Key == Key.OemCloseBrackets || e.Key == Key.Oem6)
+            else if (e.Key == Key.OemCloseBrackets)
             {
                 SetBrushSize(BrushSizeSlider.Value + 2);
                 e.Handled = true;
@@ -435,10 +434,10 @@ namespace MelneTo.UI.Windows
         private static bool IsTextInputFocused()
         {
             if (!(Keyboard.FocusedElement is DependencyObject focused)) return false;
-            if (focused is TextBox || focused is PasswordBox || focused is System.Windows.Controls.RichTextBox) return true;
+            if (focused is TextBox || focused is PasswordBox || focused is RichTextBox) return true;
             if (FindAncestor<TextBox>(focused) != null) return true;
             if (FindAncestor<PasswordBox>(focused) != null) return true;
-            if (FindAncestor<System.Windows.Controls.RichTextBox>(focused) != null) return true;
+            if (FindAncestor<RichTextBox>(focused) != null) return true;
             return false;
         }
 
@@ -657,16 +656,14 @@ namespace MelneTo.UI.Windows
         {
             _isNavigatorDragging = true;
             NavigatorBorder.CaptureMouse();
-            Point p = e.GetPosition(NavigatorGrid);
-            CenterViewportAtNavigatorPoint(p);
+            CenterViewportAtNavigatorPoint(e.GetPosition(NavigatorGrid));
             e.Handled = true;
         }
 
         private void OnNavigatorMouseMove(object sender, MouseEventArgs e)
         {
             if (!_isNavigatorDragging) return;
-            Point p = e.GetPosition(NavigatorGrid);
-            CenterViewportAtNavigatorPoint(p);
+            CenterViewportAtNavigatorPoint(e.GetPosition(NavigatorGrid));
             e.Handled = true;
         }
 
@@ -767,15 +764,15 @@ namespace MelneTo.UI.Windows
                     if (dx * dx + dy * dy > radiusSq) continue;
 
                     int pixelIndex = y * _width + x;
-                    int index = pixelIndex * 4;
+                    int offset = pixelIndex * 4;
                     if (eraseNow)
                     {
                         if (_maskPaint[pixelIndex] != 0)
                         {
-                            _overlayPixels[index] = 0;
-                            _overlayPixels[index + 1] = 0;
-                            _overlayPixels[index + 2] = 0;
-                            _overlayPixels[index + 3] = 0;
+                            _overlayPixels[offset] = 0;
+                            _overlayPixels[offset + 1] = 0;
+                            _overlayPixels[offset + 2] = 0;
+                            _overlayPixels[offset + 3] = 0;
                             _maskPaint[pixelIndex] = 0;
                             // Floored at zero so the running count cannot go negative if it ever
                             // lags behind _maskPaint.
@@ -790,18 +787,18 @@ namespace MelneTo.UI.Windows
                         // changed false, so repainting a spot schedules no refresh and leaves the
                         // count unchanged.
                         if (wasPainted &&
-                            _overlayPixels[index] == b &&
-                            _overlayPixels[index + 1] == g &&
-                            _overlayPixels[index + 2] == r &&
-                            _overlayPixels[index + 3] == 255)
+                            _overlayPixels[offset] == b &&
+                            _overlayPixels[offset + 1] == g &&
+                            _overlayPixels[offset + 2] == r &&
+                            _overlayPixels[offset + 3] == 255)
                         {
                             continue;
                         }
 
-                        _overlayPixels[index] = b;
-                        _overlayPixels[index + 1] = g;
-                        _overlayPixels[index + 2] = r;
-                        _overlayPixels[index + 3] = 255;
+                        _overlayPixels[offset] = b;
+                        _overlayPixels[offset + 1] = g;
+                        _overlayPixels[offset + 2] = r;
+                        _overlayPixels[offset + 3] = 255;
                         _maskPaint[pixelIndex] = 255;
                         // The count only rises for newly painted pixels. Recolouring a pixel from
                         // another colour leaves the total unchanged.
@@ -983,9 +980,7 @@ namespace MelneTo.UI.Windows
             double zy = availableH / _height;
             // Fit zoom is clamped to 0.2–6. This lower bound differs from the 0.35 wheel limit, so
             // a fitted large image can sit below what the wheel allows.
-            double fit = Math.Max(0.2, Math.Min(6.0, Math.Min(zx, zy)));
-
-            _zoom = fit;
+            _zoom = Math.Max(0.2, Math.Min(6.0, Math.Min(zx, zy)));
             _zoomTransform.ScaleX = _zoom;
             _zoomTransform.ScaleY = _zoom;
 
@@ -1001,7 +996,6 @@ namespace MelneTo.UI.Windows
         private void SetToolMode(ToolMode mode)
         {
             _toolMode = mode;
-            _isEraseMode = mode == ToolMode.Erase;
 
             if (DrawModeToggleButton != null && EraseModeToggleButton != null)
             {
@@ -1066,7 +1060,7 @@ namespace MelneTo.UI.Windows
             int tolerance = (int)Math.Round(WandToleranceSlider.Value);
             bool contiguous = WandContiguousCheckBox.IsChecked == true;
             bool smooth = SmoothEdgeCheckBox.IsChecked == true;
-            int featherPasses = Math.Max(0, (int)Math.Round(WandFeatherSlider.Value));
+            int feather = Math.Max(0, (int)Math.Round(WandFeatherSlider.Value));
 
             bool[] selection = contiguous
                 ? BuildContiguousSelection(sx, sy, tolerance)
@@ -1076,7 +1070,7 @@ namespace MelneTo.UI.Windows
             {
                 // Always at least one smoothing pass when smoothing is on. Feather 0 gives 1 pass
                 // and feather 3 gives 4.
-                int passes = Math.Max(1, featherPasses + 1);
+                int passes = Math.Max(1, feather + 1);
                 for (int i = 0; i < passes; i++)
                     selection = SmoothSelection(selection);
             }
@@ -1300,13 +1294,12 @@ namespace MelneTo.UI.Windows
                             continue;
                         }
 
-                        bool hadMask = wasPainted;
                         _maskPaint[i] = 255;
                         _overlayPixels[offset] = target.B;
                         _overlayPixels[offset + 1] = target.G;
                         _overlayPixels[offset + 2] = target.R;
                         _overlayPixels[offset + 3] = 255;
-                        if (!hadMask) _usedColors[_selectedColorIndex] = true;
+                        if (!wasPainted) _usedColors[_selectedColorIndex] = true;
                     }
                     else if (isSelectedColor)
                     {
@@ -1329,17 +1322,16 @@ namespace MelneTo.UI.Windows
                             continue;
                         }
 
-                        bool hadMask = wasPainted;
                         _maskPaint[i] = 255;
                         _overlayPixels[offset] = target.B;
                         _overlayPixels[offset + 1] = target.G;
                         _overlayPixels[offset + 2] = target.R;
                         _overlayPixels[offset + 3] = 255;
-                        if (!hadMask) _usedColors[_selectedColorIndex] = true;
+                        if (!wasPainted) _usedColors[_selectedColorIndex] = true;
                     }
                     else
                     {
-                        // Substract only affects the current color
+                        // Subtract only affects the current color
                         if (isSelectedColor)
                         {
                             _maskPaint[i] = 0;
@@ -1445,8 +1437,8 @@ namespace MelneTo.UI.Windows
                 case 3: if (YellowPromptTextBox != null) YellowPromptTextBox.Text = string.Empty; break;
             }
 
-            // Refreshes the preview, since the text change above may run while the editor is
-            // collapsed.
+            // Refreshes the preview explicitly; the TextChanged handler also does so when the text
+            // changes.
             UpdatePromptPreviewState(GetPromptTextBoxByColor(colorIndex));
         }
 
@@ -1560,7 +1552,7 @@ namespace MelneTo.UI.Windows
             double verticalInsets = textBox.Padding.Top + textBox.Padding.Bottom + textBox.BorderThickness.Top + textBox.BorderThickness.Bottom + 2.0;
             double availableTextWidth = Math.Max(40, width - horizontalInsets);
             var typeface = new Typeface(textBox.FontFamily, textBox.FontStyle, textBox.FontWeight, textBox.FontStretch);
-            double dpi = VisualTreeHelper.GetDpi(textBox).PixelsPerDip;
+            double pixelsPerDip = VisualTreeHelper.GetDpi(textBox).PixelsPerDip;
 
             var formatted = new FormattedText(
                 text,
@@ -1569,7 +1561,7 @@ namespace MelneTo.UI.Windows
                 typeface,
                 textBox.FontSize,
                 Brushes.White,
-                dpi)
+                pixelsPerDip)
             {
                 MaxTextWidth = availableTextWidth,
                 Trimming = TextTrimming.None
@@ -1628,10 +1620,10 @@ namespace MelneTo.UI.Windows
             for (int i = 0; i < _maskPaint.Length; i++)
             {
                 if (_maskPaint[i] == 0) continue;
-                int idx = i * 4;
-                byte r = _overlayPixels[idx + 2];
-                byte g = _overlayPixels[idx + 1];
-                byte b = _overlayPixels[idx];
+                int offset = i * 4;
+                byte r = _overlayPixels[offset + 2];
+                byte g = _overlayPixels[offset + 1];
+                byte b = _overlayPixels[offset];
 
                 // Classifies each painted pixel by its nearest palette colour, so yellow (which
                 // is red-dominant) still counts as index 3.
@@ -1641,10 +1633,10 @@ namespace MelneTo.UI.Windows
 
         private bool MatchesTolerance(int pixelIndex, byte sr, byte sg, byte sb, int tolerance)
         {
-            int b = pixelIndex * 4;
-            int db = Math.Abs(_basePixels[b] - sb);
-            int dg = Math.Abs(_basePixels[b + 1] - sg);
-            int dr = Math.Abs(_basePixels[b + 2] - sr);
+            int offset = pixelIndex * 4;
+            int db = Math.Abs(_basePixels[offset] - sb);
+            int dg = Math.Abs(_basePixels[offset + 1] - sg);
+            int dr = Math.Abs(_basePixels[offset + 2] - sr);
             // Per-channel test on the base image. Each of R, G and B must be within tolerance. For
             // example, with tolerance 32 and a seed red of 100, red must be 68–132.
             return db <= tolerance && dg <= tolerance && dr <= tolerance;
@@ -1805,12 +1797,12 @@ namespace MelneTo.UI.Windows
             var visual = new DrawingVisual();
             using (DrawingContext dc = visual.RenderOpen())
             {
-                dc.DrawImage(_baseImage, new System.Windows.Rect(0, 0, _width, _height));
+                dc.DrawImage(_baseImage, new Rect(0, 0, _width, _height));
                 // 0.6 matches the Opacity of the on-screen overlay, so the preview looks like the
                 // editor. Hidden colours are already transparent in _overlayBitmap and stay hidden
                 // in the preview.
                 dc.PushOpacity(0.6);
-                dc.DrawImage(_overlayBitmap, new System.Windows.Rect(0, 0, _width, _height));
+                dc.DrawImage(_overlayBitmap, new Rect(0, 0, _width, _height));
                 dc.Pop();
             }
 
@@ -1829,7 +1821,7 @@ namespace MelneTo.UI.Windows
             try
             {
                 int stride = data.Stride;
-                var rgba = new byte[stride * _height];
+                var bgra = new byte[stride * _height];
 
                 for (int y = 0; y < _height; y++)
                 {
@@ -1841,22 +1833,22 @@ namespace MelneTo.UI.Windows
                         // API mask convention: mask=255 must modify, mask=0 must preserve.
                         if (_maskPaint[pixelBase + x] > 0)
                         {
-                            rgba[src] = 255;
-                            rgba[src + 1] = 255;
-                            rgba[src + 2] = 255;
-                            rgba[src + 3] = 0;
+                            bgra[src] = 255;
+                            bgra[src + 1] = 255;
+                            bgra[src + 2] = 255;
+                            bgra[src + 3] = 0;
                         }
                         else
                         {
-                            rgba[src] = 255;
-                            rgba[src + 1] = 255;
-                            rgba[src + 2] = 255;
-                            rgba[src + 3] = 255;
+                            bgra[src] = 255;
+                            bgra[src + 1] = 255;
+                            bgra[src + 2] = 255;
+                            bgra[src + 3] = 255;
                         }
                     }
                 }
 
-                Marshal.Copy(rgba, 0, data.Scan0, rgba.Length);
+                Marshal.Copy(bgra, 0, data.Scan0, bgra.Length);
             }
             finally
             {
@@ -1877,27 +1869,26 @@ namespace MelneTo.UI.Windows
                 try
                 {
                     int stride = data.Stride;
-                    var rgba = new byte[stride * _height];
+                    var bgra = new byte[stride * _height];
                     for (int y = 0; y < _height; y++)
                     {
                         int row = y * stride;
-                        // Unlike elsewhere, pixelBase is a byte offset into _overlayPixels here.
-                        int pixelBase = y * _width * 4;
+                        int srcRow = y * _width * 4;
                         for (int x = 0; x < _width; x++)
                         {
-                            int srcIdx = pixelBase + x * 4;
+                            int srcIdx = srcRow + x * 4;
                             int dstIdx = row + x * 4;
                             // Unpainted pixels keep the zeroed bytes of the buffer. Marshal.Copy
                             // then overwrites the Clear above for the whole bitmap.
                             if (_overlayPixels[srcIdx + 3] == 0) continue;
-                            rgba[dstIdx] = _overlayPixels[srcIdx];
-                            rgba[dstIdx + 1] = _overlayPixels[srcIdx + 1];
-                            rgba[dstIdx + 2] = _overlayPixels[srcIdx + 2];
-                            rgba[dstIdx + 3] = 255;
+                            bgra[dstIdx] = _overlayPixels[srcIdx];
+                            bgra[dstIdx + 1] = _overlayPixels[srcIdx + 1];
+                            bgra[dstIdx + 2] = _overlayPixels[srcIdx + 2];
+                            bgra[dstIdx + 3] = 255;
                         }
                     }
 
-                    Marshal.Copy(rgba, 0, data.Scan0, rgba.Length);
+                    Marshal.Copy(bgra, 0, data.Scan0, bgra.Length);
                 }
                 finally
                 {
@@ -1933,14 +1924,14 @@ namespace MelneTo.UI.Windows
             });
         }
 
-        private static System.Windows.Media.Color GetColorForIndex(int index)
+        private static Color GetColorForIndex(int index)
         {
             switch (index)
             {
-                case 1: return System.Windows.Media.Color.FromRgb(78, 199, 125);
-                case 2: return System.Windows.Media.Color.FromRgb(77, 134, 255);
-                case 3: return System.Windows.Media.Color.FromRgb(214, 169, 62);
-                default: return System.Windows.Media.Color.FromRgb(225, 76, 76);
+                case 1: return Color.FromRgb(78, 199, 125);
+                case 2: return Color.FromRgb(77, 134, 255);
+                case 3: return Color.FromRgb(214, 169, 62);
+                default: return Color.FromRgb(225, 76, 76);
             }
         }
 
@@ -1984,7 +1975,7 @@ namespace MelneTo.UI.Windows
                 g.PixelOffsetMode = PixelOffsetMode.HighQuality;
                 // Stretches the guide to the image size with no aspect correction. A guide with a
                 // different shape is distorted to fit.
-                g.DrawImage(source, new System.Drawing.Rectangle(0, 0, width, height));
+                g.DrawImage(source, new Rectangle(0, 0, width, height));
             }
 
             return copy;
