@@ -48,10 +48,10 @@ public sealed class MelneToPlugin : PlugIn
         {
             // CreateSubKey opens the key if it exists and creates it otherwise, so repeated loads
             // rewrite the same value.
-            using var manifestEntry = Registry.CurrentUser.CreateSubKey($"Software\\McNeel\\Rhinoceros\\8.0\\Plug-Ins\\{PluginId:D}");
+            using var pluginKey = Registry.CurrentUser.CreateSubKey($"Software\\McNeel\\Rhinoceros\\8.0\\Plug-Ins\\{PluginId:D}");
             // Any registry failure is swallowed, so missing write access never stops the plug-in
             // from loading.
-            manifestEntry?.SetValue("Organization", AuthorName, RegistryValueKind.String);
+            pluginKey?.SetValue("Organization", AuthorName, RegistryValueKind.String);
         }
         catch
         {

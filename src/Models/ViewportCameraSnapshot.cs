@@ -66,7 +66,8 @@ public sealed class ViewportCameraSnapshot
     /// <summary>
     /// Sets the projection first, then the camera, so the projection change cannot move the
     /// restored camera. For a parallel view the stored frustum restores the zoom; a snapshot
-    /// without a valid frustum (left not below right) keeps the viewport's own. The caller redraws.
+    /// without a valid frustum (left not below right, or bottom not below top) keeps the
+    /// viewport's own. The caller redraws.
     /// </summary>
     public void ApplyTo(RhinoViewport viewport)
     {

@@ -207,7 +207,7 @@ public partial class PreviewLightboxWindow : Window
             double delta = desiredImageWidth - ImageHost.ActualWidth;
             double targetWidth = ActualWidth + delta;
 
-            // Respect user's current height and mantenir la imatge completa (16:9) dins la finestra.
+            // The user's current height is kept; only the width changes so the whole image fits.
             double minWidth = MinWidth > 1 ? MinWidth : 640;
             // The 24 leaves a margin so the window never reaches the full work area width.
             double maxWidth = SystemParameters.WorkArea.Width - 24;
@@ -319,8 +319,7 @@ public partial class PreviewLightboxWindow : Window
             FileName = BuildSuggestedFileName()
         };
 
-        bool? result = dialog.ShowDialog(this);
-        if (result != true)
+        if (dialog.ShowDialog(this) != true)
             return;
 
         ImageAttributionMetadata.Save(imageSource, dialog.FileName);

@@ -39,10 +39,10 @@ namespace MelneTo.UI.Windows
         {
             foreach (var item in CurrencyComboBox.Items)
             {
-                if (item is ComboBoxItem combo &&
-                    string.Equals(combo.Tag as string, settings.CurrencyCode, StringComparison.OrdinalIgnoreCase))
+                if (item is ComboBoxItem comboBoxItem &&
+                    string.Equals(comboBoxItem.Tag as string, settings.CurrencyCode, StringComparison.OrdinalIgnoreCase))
                 {
-                    CurrencyComboBox.SelectedItem = combo;
+                    CurrencyComboBox.SelectedItem = comboBoxItem;
                     break;
                 }
             }
@@ -160,8 +160,8 @@ namespace MelneTo.UI.Windows
                     CurrencySymbolTextBox.Text = GetDefaultSymbol(code);
 
                 // AutoRefreshRateOnOpen is not set here, so this object leaves it at the type's
-                // default. Save rebuilds from the checkbox, so only a cancelled dialog would
-                // expose it.
+                // default. Save rebuilds from the checkbox, and the panel reads ResultSettings only
+                // after Save, so the unset value is never used.
                 ResultSettings = new UsageDisplaySettings
                 {
                     CurrencyCode = code,
@@ -176,8 +176,8 @@ namespace MelneTo.UI.Windows
             }
             catch (Exception ex)
             {
-                // On failure the status shows the manual label with the previous sync time and the
-                // exception text. The rate box and ResultSettings are left untouched.
+                // On failure the status shows the "update failed" text with the exception message.
+                // The rate box and ResultSettings are left untouched.
                 UpdateStatusText(UiText.T("usage.manual"), ResultSettings.LastRateSyncUtc, true, ex.Message);
             }
             finally
