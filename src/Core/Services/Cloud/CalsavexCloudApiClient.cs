@@ -107,7 +107,7 @@ internal sealed class CalsavexCloudApiClient
 
     public async Task<byte[]> DownloadGalleryImageAsync(CalsavexCloudConfig config, string imageUrl, string accessToken, CancellationToken cancellationToken)
     {
-        // A relative imageUrl is resolved against the scheme and host of ApiBaseUrl only, so any
+        // A relative imageUrl is resolved against the scheme, host and port of ApiBaseUrl only, so any
         // path in the base URL is dropped; an absolute imageUrl is used as given.
         var imageUri = Uri.TryCreate(imageUrl, UriKind.Absolute, out var absolute)
             ? absolute
